@@ -200,9 +200,9 @@ public sealed class TransferOrchestrator
                     paired = true;
                     break;
                 }
-                // Offline is treated as a terminal expiry, not as "not yet joined". Any other
-                // presence value keeps polling.
-                if (presence == PeerPresence.Offline)
+                // Offline and Expired are terminal, not "not yet joined". Any other presence value
+                // keeps polling.
+                if (presence is PeerPresence.Offline or PeerPresence.Expired)
                 {
                     _log.Write(new LogEvent
                     {
@@ -866,6 +866,8 @@ public sealed class TransferOrchestrator
         };
 
         await _storage.WriteAsync($"transfer-state:{_sessionId}", state.ToJson(), ct);
+        // The start-up check for an interrupted transfer reads the latest state under this key.
+        await _storage.WriteAsync("transfer_session_state", state.ToJson(), ct);
     }
 
     public async Task<bool> TryResumeAsync(string sessionId, CancellationToken ct = default)

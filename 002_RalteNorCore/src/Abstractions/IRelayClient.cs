@@ -11,7 +11,12 @@ public interface IRelayClient
 {
     Task<string> RegisterTransferAsync(string sessionId, string filename, string mimeType, long sizeBytes, int totalChunks, string fileHash, CancellationToken cancellationToken = default);
     Task StoreChunkAsync(string sessionId, long chunkIndex, byte[] ciphertext, CancellationToken cancellationToken = default);
-    Task<byte[]> FetchChunkAsync(string sessionId, long chunkIndex, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// One attempt to store a chunk of a registered transfer; false is a refusal that the caller
+    /// retries.
+    /// </summary>
+    Task<bool> PushChunkAsync(string sessionId, string transferId, long chunkIndex, byte[] data, long offset, CancellationToken cancellationToken = default);
+    Task<byte[]?> FetchChunkAsync(string sessionId, long chunkIndex, CancellationToken cancellationToken = default);
     /// <summary>
     /// Lets a sender see which chunks the relay already holds, so only missing ones need sending on
     /// resume.

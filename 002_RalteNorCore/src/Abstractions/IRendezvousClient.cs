@@ -16,9 +16,9 @@ public interface IRendezvousClient
     /// role's entry.
     /// </summary>
     Task PutKeyExchangeDataAsync(string sessionId, string role, string data, CancellationToken cancellationToken = default);
-    Task<string> GetKeyExchangeDataAsync(string sessionId, string role, CancellationToken cancellationToken = default);
+    Task<string?> GetKeyExchangeDataAsync(string sessionId, string role, CancellationToken cancellationToken = default);
     Task PutManifestAsync(string sessionId, ManifestExchangeInfo info, CancellationToken cancellationToken = default);
-    Task<ManifestExchangeInfo> GetManifestAsync(string sessionId, CancellationToken cancellationToken = default);
+    Task<ManifestExchangeInfo?> GetManifestAsync(string sessionId, CancellationToken cancellationToken = default);
 }
 
 /// <summary>
@@ -42,12 +42,16 @@ public sealed class ManifestExchangeInfo
 }
 
 /// <summary>
-/// Peer presence as reported by the rendezvous service.
+/// Peer presence as reported by the rendezvous service. BothOnline is Online; Offline and Expired
+/// end the wait for a peer, the rest keep it polling.
 /// </summary>
 public enum PeerPresence
 {
     Unknown,
     Online,
     Offline,
-    Connecting
+    Connecting,
+    BothOnline = Online,
+    PeerOffline,
+    Expired
 }

@@ -54,7 +54,7 @@ public sealed class DiagnosticsExporter
             Level = e.Level.ToString(),
             Module = e.Module,
             EventCode = e.EventCode,
-            Message = DiagnosticsSanitizer.Sanitize(e.Message),
+            Message = LogSanitizer.Sanitize(e.Message),
             ErrorCode = e.ErrorCode
         }).ToArray();
 
@@ -195,4 +195,14 @@ public sealed class ReceiptCountsInfo
     public int VerifiedCount { get; init; }
     [JsonPropertyName("unverifiedCount")]
     public int UnverifiedCount { get; init; }
+}
+
+[JsonSerializable(typeof(DiagnosticsBundle))]
+[JsonSerializable(typeof(SanitizedLogEntry[]))]
+[JsonSerializable(typeof(ServerConnectionInfo))]
+[JsonSerializable(typeof(ProofTimeStatusInfo))]
+[JsonSerializable(typeof(ReceiptCountsInfo))]
+[JsonSerializable(typeof(SettingsSummaryInfo))]
+internal partial class DiagnosticsJsonContext : JsonSerializerContext
+{
 }

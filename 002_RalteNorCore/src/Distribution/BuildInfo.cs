@@ -42,3 +42,8 @@ public sealed class BuildInfo
     /// </summary>
     public string ToJson() => JsonSerializer.Serialize(this, BuildInfoJsonContext.Default.BuildInfo);
 }
+
+[JsonSerializable(typeof(BuildInfo))]
+internal partial class BuildInfoJsonContext : JsonSerializerContext
+{
+}

@@ -10,7 +10,9 @@ public enum ProofTimeStatus
     SignatureInvalid,
     HashMismatch,
     Deferred,
-    Error
+    Error,
+    DeferredPending,
+    QueueFull
 }
 
 public enum DeferredStatus

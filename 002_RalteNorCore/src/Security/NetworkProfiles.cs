@@ -161,3 +161,8 @@ internal sealed class NetworkProfileData
     [JsonPropertyName("activeName")]
     public string ActiveName { get; set; } = null!;
 }
+
+[JsonSerializable(typeof(NetworkProfileData))]
+internal partial class NetworkProfileDataJsonContext : JsonSerializerContext
+{
+}

@@ -1,7 +1,7 @@
 namespace RalteNor.Core.StateMachine;
 
 /// <summary>
-/// States of the transfer state machine; Completed and Failed end a transfer.
+/// States of the transfer state machine; Completed, Failed and Cancelled end a transfer.
 /// </summary>
 public enum TransferMachineState
 {
@@ -17,5 +17,6 @@ public enum TransferMachineState
     Verifying,
     ReceiptReceived,
     Completed,
-    Failed
+    Failed,
+    Cancelled
 }

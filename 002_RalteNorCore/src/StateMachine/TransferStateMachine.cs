@@ -314,3 +314,8 @@ public sealed class TransferSessionState
     /// <returns>The deserialised session state, or <c>null</c> if deserialisation fails.</returns>
     public static TransferSessionState? FromJson(string json) => System.Text.Json.JsonSerializer.Deserialize(json, TransferSessionStateContext.Default.TransferSessionState);
 }
+
+[JsonSerializable(typeof(TransferSessionState))]
+internal partial class TransferSessionStateContext : JsonSerializerContext
+{
+}

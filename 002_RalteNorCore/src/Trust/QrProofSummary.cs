@@ -112,3 +112,8 @@ public sealed class QrProofSummary
         );
     }
 }
+
+[JsonSerializable(typeof(QrProofSummary))]
+internal partial class QrProofSummaryJsonContext : JsonSerializerContext
+{
+}

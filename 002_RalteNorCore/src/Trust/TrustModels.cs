@@ -18,6 +18,21 @@ public enum TrustStatus
     Changed,
     /// <summary>Inconsistent state.</summary>
     Unclear,
+    /// <summary>Identity not yet established.</summary>
+    Unverified,
+    /// <summary>Identity confirmed by the user.</summary>
+    Confirmed,
+    /// <summary>Identity verified.</summary>
+    Verified,
+}
+
+/// <summary>
+/// Whether transfers are accepted from any peer or only from trusted ones.
+/// </summary>
+public enum AuthZMode
+{
+    Open,
+    TrustedOnly
 }
 
 /// <summary>

@@ -70,6 +70,24 @@ public sealed class DevRelayClient : IRelayClient
                };
     }
 
+    /// <summary>
+    /// One store attempt. A simulated drop is a refusal the caller retries, so it returns false.
+    /// Chunks are keyed by session, so the transfer id and offset are not used.
+    /// </summary>
+    public async Task<bool> PushChunkAsync(string sessionId, string transferId, long chunkIndex, byte[] data,
+        long offset, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await StoreChunkAsync(sessionId, chunkIndex, data, cancellationToken);
+            return true;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
+
     public async Task<byte[]?> FetchChunkAsync(string sessionId, long chunkIndex,
         CancellationToken cancellationToken = default)
     {

@@ -99,10 +99,9 @@ public sealed class DevRendezvousClient : IRendezvousClient
         if (session == null) return PeerPresence.Offline;
 
         // Creator is never marked offline, so after a join this always yields BothOnline; before a
-        // join the session reads as Expired.
+        // join the peer reads as offline, so the creator keeps waiting.
         if (session.CreatorOnline && session.JoinerOnline) return PeerPresence.BothOnline;
-        if (session.Joined) return PeerPresence.PeerOffline;
-        return PeerPresence.Expired;
+        return PeerPresence.PeerOffline;
     }
 
     /// <summary>

@@ -125,6 +125,37 @@ public sealed class RealRelayClient : IRelayClient, IDisposable
         }, cancellationToken);
     }
 
+    /// <summary>
+    /// One upload of a chunk. A chunk the relay already holds counts as stored; a retryable
+    /// refusal, such as a rate limit, or a network failure returns false for the caller to retry;
+    /// any other refusal throws.
+    /// </summary>
+    public async Task<bool> PushChunkAsync(
+        string sessionId,
+        string transferId,
+        long chunkIndex,
+        byte[] data,
+        long offset,
+        CancellationToken cancellationToken = default)
+    {
+        ArxResponse<ChunkUploadData> result;
+        try
+        {
+            result = await _api.UploadChunkAsync(transferId, (int)chunkIndex, data, cancellationToken);
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+
+        var err = result.Error ?? new ArxApiError { Code = "ARX-5001", Message = "Chunk upload failed" };
+        if (result.Ok || err.Code is "ARX-1008" or "ARX-1010")
+            return true;
+        if (err.Retryable)
+            return false;
+        throw new ArxRelayException(err.Code, err.Message, err.Retryable, err.RetryAfterSeconds);
+    }
+
     public async Task<byte[]?> FetchChunkAsync(
         string sessionId,
         long chunkIndex,
