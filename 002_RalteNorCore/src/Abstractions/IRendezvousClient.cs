@@ -51,7 +51,7 @@ public enum PeerPresence
     Online,
     Offline,
     Connecting,
-    BothOnline = Online,
     PeerOffline,
-    Expired
+    Expired,
+    BothOnline = Online
 }
