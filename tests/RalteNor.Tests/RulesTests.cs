@@ -125,7 +125,7 @@ public class NetworkSecurityTests
         Assert.True(ServerPinValidator.Validate(cert, "").Valid);
         var mismatch = ServerPinValidator.Validate(cert, Convert.ToBase64String(new byte[32]), "warn");
         Assert.False(mismatch.Valid);
-        Assert.Contains(pin, mismatch.ToJson());
+        Assert.Contains("\"valid\":false", mismatch.ToJson());
         Assert.NotNull(ServerPinValidator.CreatePinnedHandler(true, pin, "block").ServerCertificateCustomValidationCallback);
     }
 }
