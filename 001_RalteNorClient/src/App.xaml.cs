@@ -38,7 +38,6 @@ namespace RalteNor.Client
             // ??= keeps one window across repeated OnLaunched calls.
             window ??= new Window { Title = "RalteNor" };
 
-            ApplySavedTheme();
             ApplyMicaBackdrop();
             ConfigureWindowSize();
 
@@ -50,6 +49,9 @@ namespace RalteNor.Client
                 rootFrame.NavigationFailed += OnNavigationFailed;
                 window.Content = rootFrame;
             }
+
+            // The theme is set on the window's content, so it is applied once the content exists.
+            ApplySavedTheme();
 
             rootFrame.Navigate(typeof(ShellPage), e.Arguments);
 
@@ -69,7 +71,7 @@ namespace RalteNor.Client
             // window.
             window.Closed += (_, _) => { _trayIcon?.Dispose(); };
 
-            AppServices.Log(LogLevel.Info, nameof(App), "APP_STARTED",
+            AppServices.Log(LogLevel.Normal, nameof(App), "APP_STARTED",
                 "Application started successfully");
         }
 
@@ -161,7 +163,7 @@ namespace RalteNor.Client
 
         void OnNavigationFailed(object sender, NavigationFailedEventArgs e)
         {
-            AppServices.Log(LogLevel.Error, nameof(App), "NAV_FAILED",
+            AppServices.Log(LogLevel.Light, nameof(App), "NAV_FAILED",
                 "Navigation failed",
                 errorCode: "NAV_001",
                 details: $"Target type: {e.SourcePageType?.Name ?? "unknown"}");
@@ -181,7 +183,7 @@ namespace RalteNor.Client
 
             try
             {
-                AppServices.Log(LogLevel.Error, nameof(App), "UNHANDLED_EXCEPTION",
+                AppServices.Log(LogLevel.Light, nameof(App), "UNHANDLED_EXCEPTION",
                     "Unhandled exception occurred",
                     errorCode: "APP_ERR_001",
                     details: e.Exception?.GetType().Name);

@@ -7,6 +7,7 @@ using RalteNor.Core.Crypto;
 using RalteNor.Core.Logging;
 using RalteNor.Core.Security;
 using RalteNor.Core.Policies;
+using RalteNor.Core.ReceiptVault;
 using RalteNor.Infrastructure;
 using RalteNor.Infrastructure.DevTransport;
 using RalteNor.Infrastructure.RealTransport;
@@ -114,6 +115,16 @@ public static class AppServices
         set => LocalSettingsHelper.SaveSetting("Network.HttpTimeoutSeconds", value);
     }
 
+    /// <summary>
+    /// The receipt vault settings chosen in Settings, read on every access.
+    /// </summary>
+    public static ReceiptVaultSettings VaultSettings => new()
+    {
+        Enabled = LocalSettingsHelper.LoadString("ReceiptVault.Enabled", "true").Equals("true", StringComparison.OrdinalIgnoreCase),
+        MaxItems = LocalSettingsHelper.LoadInt("ReceiptVault.MaxItems", 5000),
+        RetentionDays = LocalSettingsHelper.LoadInt("ReceiptVault.RetentionDays", 365),
+    };
+
     public static InMemoryLogSink LogSink => _logSink.Value;
     public static DevRendezvousClient DevRendezvous => _devRendezvous.Value;
     public static DevRelayClient DevRelay => _devRelay.Value;
@@ -201,10 +212,11 @@ public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
             // orchestrators made earlier lose their client.
             RelayApi?.Dispose();
             var fingerprint = FingerprintService.GetOrCreateFingerprint();
-            RelayApi = new ArxRelayApiClient(normalizedBaseUrl, fingerprint, HttpTimeoutSeconds);
+            RelayApi = new ArxRelayApiClient(normalizedBaseUrl, fingerprint, HttpTimeoutSeconds,
+                ServerPinValidator.CreatePinnedHandler(enablePinning, pinnedSpki, pinningFailureMode));
             RealRendezvous = new RealRendezvousClient(RelayApi);
             // Relay calls retry up to 5 times, 1000 ms apart.
-            RealRelay = new RealRelayClient(RelayApi, maxRetries: 5, retryDelayMs: 1000);
+            RealRelay = new RealRelayClient(RelayApi, maxRetries: 5, baseRetryMs: 1000);
             rendezvous = RealRendezvous;
             relay = RealRelay;
         }

@@ -77,7 +77,7 @@ public sealed partial class HomePage : Page
                 baseUrl += "/api/v1";
             }
             var fingerprint = FingerprintService.GetOrCreateFingerprint();
-            using var tempApi = new RalteNor.Infrastructure.RealTransport.ArxRelayApiClient(baseUrl, fingerprint, timeoutSeconds: 10);
+            using var tempApi = new RalteNor.Infrastructure.RealTransport.ArxRelayApiClient(baseUrl, fingerprint, httpTimeoutSeconds: 10);
             var health = await tempApi.CheckHealthAsync();
 
             // A null health result is reported as down, the same as an explicit "down" status.
@@ -98,7 +98,7 @@ public sealed partial class HomePage : Page
         catch (Exception ex)
         {
             UpdateStatus("Ikke tilkoblet", "#888888");
-            AppServices.Log(LogLevel.Error, "UI", "HEALTH_CHECK_FAILED", ex.Message);
+            AppServices.Log(LogLevel.Light, "UI", "HEALTH_CHECK_FAILED", ex.Message);
         }
     }
 
@@ -170,7 +170,7 @@ public sealed partial class HomePage : Page
             // is retried on the next start.
             LocalSettingsHelper.SaveSetting("Updates.LastCheckDate", DateTimeOffset.UtcNow.ToString("o"));
 
-            if (result.Status == RalteNor.Core.Distribution.UpdateStatus.Available)
+            if (result.Status == RalteNor.Core.Distribution.UpdateStatus.UpdateAvailable)
             {
                 DispatcherQueue.TryEnqueue(() =>
                 {
@@ -180,7 +180,7 @@ public sealed partial class HomePage : Page
         }
         catch (Exception ex)
         {
-            AppServices.Log(LogLevel.Info, "InstallerUpdates", "UI_CHECK_FAILED", $"Installer update check failed in UI: {ex.GetType().Name}");
+            AppServices.Log(LogLevel.Normal, "InstallerUpdates", "UI_CHECK_FAILED", $"Installer update check failed in UI: {ex.GetType().Name}");
         }
     }
 
@@ -241,19 +241,20 @@ public sealed partial class HomePage : Page
             JoinSessionButton.IsEnabled = false;
             _isSender = true;
 
-            _orchestrator = AppServices.CreateOrchestrator();
+            _orchestrator = AppServices.CreateOrchestrator(LocalSettingsHelper.LoadInt("Transfer.ChunkSize", 8388608));
             WireOrchestratorEvents();
 
             var code = await _orchestrator.CreateSessionAsync();
             PairingCodeDisplay.Text = code;
             UpdateStatus("Venter på mottaker...", "#FFD700");
-            AppServices.Log(LogLevel.Info, "UI", "SESSION_CREATED", "Pairing code displayed");
+            AppServices.Log(LogLevel.Normal, "UI", "SESSION_CREATED", "Pairing code displayed");
             // Not awaited, so the pairing code stays on screen while key exchange waits for the
             // receiver. The method reports its own failures.
             ExchangeKeysInBackgroundAsync();
         }
         catch (Exception ex)
         {
+            MarkTransferComplete();
             ShowError("Kunne ikke opprette økt: " + ex.Message);
             CreateSessionButton.IsEnabled = true;
             JoinSessionButton.IsEnabled = true;
@@ -277,18 +278,19 @@ public sealed partial class HomePage : Page
             CreateSessionButton.IsEnabled = false;
             _isSender = false;
 
-            _orchestrator = AppServices.CreateOrchestrator();
+            _orchestrator = AppServices.CreateOrchestrator(LocalSettingsHelper.LoadInt("Transfer.ChunkSize", 8388608));
             WireOrchestratorEvents();
 
             await _orchestrator.JoinSessionAsync(code);
             UpdateStatus("Utveksler nøkler...", "#FFD700");
             await _orchestrator.ExchangeKeysAsync();
             UpdateStatus("Tilkoblet – venter på filer...", "#00CC00");
-            AppServices.Log(LogLevel.Info, "UI", "SESSION_JOINED", "Joined session, ready to receive");
+            AppServices.Log(LogLevel.Normal, "UI", "SESSION_JOINED", "Joined session, ready to receive");
             StartReceiveInBackgroundAsync();
         }
         catch (Exception ex)
         {
+            MarkTransferComplete();
             ShowError("Kunne ikke koble til: " + ex.Message);
             JoinSessionButton.IsEnabled = true;
             CreateSessionButton.IsEnabled = true;
@@ -316,7 +318,7 @@ public sealed partial class HomePage : Page
                 CreateSessionButton.IsEnabled = true;
                 JoinSessionButton.IsEnabled = true;
             });
-            AppServices.Log(LogLevel.Error, "UI", "KEY_EXCHANGE_BG_FAILED", ex.Message, "ARX-9002");
+            AppServices.Log(LogLevel.Light, "UI", "KEY_EXCHANGE_BG_FAILED", ex.Message, "ARX-9002");
         }
     }
 
@@ -466,6 +468,7 @@ public sealed partial class HomePage : Page
                 finally
                 {
                     tempStream.Dispose();
+                    MarkTransferComplete();
                 }
             });
         }
@@ -473,6 +476,7 @@ public sealed partial class HomePage : Page
         {
             DispatcherQueue.TryEnqueue(() =>
             {
+                MarkTransferComplete();
                 ShowErrorBanner("ARX-9003", "Tidsavbrudd: Avsender sendte ingen filer.");
             });
         }
@@ -480,6 +484,7 @@ public sealed partial class HomePage : Page
         {
             DispatcherQueue.TryEnqueue(() =>
             {
+                MarkTransferComplete();
                 ShowErrorBanner("ARX-9004", "Mottak feilet: " + ex.Message);
             });
         }
@@ -566,7 +571,7 @@ public sealed partial class HomePage : Page
 
         _orchestrator.StateChanged += state =>
         {
-            // The lambda is async because the KeyExchange branch shows a dialog. TryEnqueue does
+            // The lambda is async because the SessionReady branch shows a dialog. TryEnqueue does
             // not await it, so several state changes can be handled while that dialog is still
             // open.
             DispatcherQueue.TryEnqueue(async () =>
@@ -574,14 +579,14 @@ public sealed partial class HomePage : Page
                 var (stateText, stateColor) = state switch
                 {
                     Core.StateMachine.TransferMachineState.Idle => ("Klar", "#888888"),
-                    Core.StateMachine.TransferMachineState.CreatingSession => ("Kobler til...", "#FFD700"),
-                    Core.StateMachine.TransferMachineState.WaitingForPeer => ("Parret – forhandler sesjon...", "#FFD700"),
-                    Core.StateMachine.TransferMachineState.KeyExchange => ("Klar til overføring", "#00CC00"),
-                    Core.StateMachine.TransferMachineState.ManifestSent => ("Sender manifest...", "#1E90FF"),
+                    Core.StateMachine.TransferMachineState.WaitingForPair => ("Kobler til...", "#FFD700"),
+                    Core.StateMachine.TransferMachineState.Paired => ("Parret – forhandler sesjon...", "#FFD700"),
+                    Core.StateMachine.TransferMachineState.SessionReady => ("Klar til overføring", "#00CC00"),
+                    Core.StateMachine.TransferMachineState.SendingManifest => ("Sender manifest...", "#1E90FF"),
                     Core.StateMachine.TransferMachineState.Transferring => ("Sender...", "#1E90FF"),
-                    Core.StateMachine.TransferMachineState.Finalizing => ("Venter på bekreftelse...", "#FFD700"),
-                    Core.StateMachine.TransferMachineState.IntegrityPending => ("Verifiserer integritet...", "#FF8C00"),
-                    Core.StateMachine.TransferMachineState.ReceiptPending => ("Kvittering mottatt", "#00CC00"),
+                    Core.StateMachine.TransferMachineState.WaitingForAck => ("Venter på bekreftelse...", "#FFD700"),
+                    Core.StateMachine.TransferMachineState.Verifying => ("Verifiserer integritet...", "#FF8C00"),
+                    Core.StateMachine.TransferMachineState.ReceiptReceived => ("Kvittering mottatt", "#00CC00"),
                     Core.StateMachine.TransferMachineState.Completed => ("Fullført ✓", "#00CC00"),
                     Core.StateMachine.TransferMachineState.Paused => ("Venter på mottaker...", "#FFD700"),
                     Core.StateMachine.TransferMachineState.Resuming => ("Gjenopptar overføring...", "#1E90FF"),
@@ -590,13 +595,13 @@ public sealed partial class HomePage : Page
                 };
                 ProgressTitle.Text = stateText;
                 UpdateStatus(stateText, stateColor);
-                // ReceiptPending and Completed both count as success, so both get the green dot in
+                // ReceiptReceived and Completed both count as success, so both get the green dot in
                 // the timeline.
-                AddTimelineStep(stateText, isSuccess: state == Core.StateMachine.TransferMachineState.Completed || state == Core.StateMachine.TransferMachineState.ReceiptPending);
+                AddTimelineStep(stateText, isSuccess: state == Core.StateMachine.TransferMachineState.Completed || state == Core.StateMachine.TransferMachineState.ReceiptReceived);
 
-                // Only the sender runs the fingerprint check when it enters KeyExchange. The
+                // Only the sender runs the fingerprint check when it enters SessionReady. The
                 // receiving side never sets _peerConfirmed here.
-                if (state == Core.StateMachine.TransferMachineState.KeyExchange && _isSender)
+                if (state == Core.StateMachine.TransferMachineState.SessionReady && _isSender)
                 {
                     await HandlePeerTrustCheckAsync();
                 }
@@ -758,25 +763,25 @@ public sealed partial class HomePage : Page
             ProgressTitle.Text = "Fullført";
             TransferProgressBar.Value = 100;
             MarkTransferComplete();
-            AppServices.Log(LogLevel.Info, "UI", "SEND_COMPLETE", $"Folder sent successfully");
+            AppServices.Log(LogLevel.Normal, "UI", "SEND_COMPLETE", $"Folder sent successfully");
         }
         catch (Core.Policies.PolicyViolationException ex)
         {
             MarkTransferComplete();
             ShowErrorBanner(ex.ArxError.Code, ex.ArxError.Message);
-            AppServices.Log(LogLevel.Error, "UI", "POLICY_VIOLATION", ex.ArxError.Code, ex.ArxError.Code);
+            AppServices.Log(LogLevel.Light, "UI", "POLICY_VIOLATION", ex.ArxError.Code, ex.ArxError.Code);
         }
         catch (RalteNor.Infrastructure.RealTransport.ArxRelayException ex)
         {
             MarkTransferComplete();
             ShowErrorBanner(ex.ErrorCode, $"Overføring feilet: {ex.Message}");
-            AppServices.Log(LogLevel.Error, "UI", "SEND_FAILED", $"{ex.ErrorCode}: {ex.Message}", ex.ErrorCode);
+            AppServices.Log(LogLevel.Light, "UI", "SEND_FAILED", $"{ex.ErrorCode}: {ex.Message}", ex.ErrorCode);
         }
         catch (Exception ex)
         {
             MarkTransferComplete();
             ShowErrorBanner("ARX-9001", $"Overføring feilet: {ex.Message}");
-            AppServices.Log(LogLevel.Error, "UI", "SEND_FAILED", ex.Message, "UI_ERR_001");
+            AppServices.Log(LogLevel.Light, "UI", "SEND_FAILED", ex.Message, "UI_ERR_001");
         }
     }
 
@@ -808,7 +813,7 @@ public sealed partial class HomePage : Page
             ProgressTitle.Text = "Fullført";
             TransferProgressBar.Value = 100;
             MarkTransferComplete();
-            AppServices.Log(LogLevel.Info, "UI", "SEND_COMPLETE", $"{filePaths.Count} file(s) sent successfully");
+            AppServices.Log(LogLevel.Normal, "UI", "SEND_COMPLETE", $"{filePaths.Count} file(s) sent successfully");
         }
         catch (Core.Policies.PolicyViolationException ex)
         {
@@ -819,13 +824,13 @@ public sealed partial class HomePage : Page
         {
             MarkTransferComplete();
             ShowErrorBanner(ex.ErrorCode, $"Overføring feilet: {ex.Message}");
-            AppServices.Log(LogLevel.Error, "UI", "SEND_FAILED", $"{ex.ErrorCode}: {ex.Message}", ex.ErrorCode);
+            AppServices.Log(LogLevel.Light, "UI", "SEND_FAILED", $"{ex.ErrorCode}: {ex.Message}", ex.ErrorCode);
         }
         catch (Exception ex)
         {
             MarkTransferComplete();
             ShowErrorBanner("ARX-9001", $"Overføring feilet: {ex.Message}");
-            AppServices.Log(LogLevel.Error, "UI", "SEND_FAILED", ex.Message, "UI_ERR_001");
+            AppServices.Log(LogLevel.Light, "UI", "SEND_FAILED", ex.Message, "UI_ERR_001");
         }
     }
 
@@ -849,7 +854,7 @@ public sealed partial class HomePage : Page
 
         if (showFp.Equals("true", StringComparison.OrdinalIgnoreCase))
         {
-            UpdateTrustStrip(null, TrustStatus.Unknown, _peerFormattedFingerprint);
+            UpdateTrustStrip(null, TrustStatus.Unverified, _peerFormattedFingerprint);
         }
 
         // When manual confirmation is switched off, the peer counts as confirmed straight away,
@@ -1007,15 +1012,15 @@ public sealed partial class HomePage : Page
             if (stored is not null)
             {
                 var vaultPath = RalteNor.Core.ReceiptVault.ReceiptVaultStore.GetDefaultPath();
-                var vaultSettings = new RalteNor.Core.ReceiptVault.ReceiptVaultSettings();
+                var vaultSettings = AppServices.VaultSettings;
                 var vaultStore = new RalteNor.Core.ReceiptVault.ReceiptVaultStore(vaultPath, vaultSettings, AppServices.LogSink);
                 vaultStore.Store(stored, null);
-                AppServices.Log(LogLevel.Info, "UI", "RECEIPT_PERSISTED", $"Receipt persisted ({stored.Role}) for transfer {stored.TransferId[..Math.Min(8, stored.TransferId.Length)]}...");
+                AppServices.Log(LogLevel.Normal, "UI", "RECEIPT_PERSISTED", $"Receipt persisted ({stored.Role}) for transfer {stored.TransferId[..Math.Min(8, stored.TransferId.Length)]}...");
             }
         }
         catch (Exception ex)
         {
-            AppServices.Log(LogLevel.Error, "UI", "RECEIPT_PERSIST_FAIL", $"Failed to persist receipt: {ex.Message}", "UI_ERR_003");
+            AppServices.Log(LogLevel.Light, "UI", "RECEIPT_PERSIST_FAIL", $"Failed to persist receipt: {ex.Message}", "UI_ERR_003");
         }
 
         var title = _isSender ? "Sending fullført" : "Overføring fullført";
@@ -1112,7 +1117,7 @@ public sealed partial class HomePage : Page
                 timer.Start();
             });
 
-            AppServices.Log(LogLevel.Info, "UI", "NOTIFICATION", $"{title}: {body}");
+            AppServices.Log(LogLevel.Normal, "UI", "NOTIFICATION", $"{title}: {body}");
         }
         catch
         {
@@ -1175,13 +1180,13 @@ public sealed partial class HomePage : Page
                 if (result == ContentDialogResult.Primary)
                 {
                     await AppServices.Storage.DeleteAsync("transfer_session_state");
-                    AppServices.Log(LogLevel.Info, "UI", "INCOMPLETE_DISCARDED", "Incomplete transfer state discarded by user");
+                    AppServices.Log(LogLevel.Normal, "UI", "INCOMPLETE_DISCARDED", "Incomplete transfer state discarded by user");
                 }
             }
         }
         catch (Exception ex)
         {
-            AppServices.Log(LogLevel.Error, "UI", "RECOVERY_CHECK_FAILED", ex.Message, "UI_ERR_002");
+            AppServices.Log(LogLevel.Light, "UI", "RECOVERY_CHECK_FAILED", ex.Message, "UI_ERR_002");
         }
     }
 
@@ -1202,7 +1207,7 @@ public sealed partial class HomePage : Page
         };
         _lastErrorJson = JsonSerializer.Serialize(errorObject);
 
-        AppServices.Log(LogLevel.Error, "UI", "ERROR_BANNER_SHOWN", arxCode, arxCode);
+        AppServices.Log(LogLevel.Light, "UI", "ERROR_BANNER_SHOWN", arxCode, arxCode);
     }
 
     private void CopyErrorButton_Click(object sender, RoutedEventArgs e)
@@ -1464,8 +1469,8 @@ public sealed partial class HomePage : Page
     }
 
     /// <summary>
-    /// Resets speed tracking and tells the fail-safe that no transfer is running. Every send
-    /// outcome, success or failure, calls this.
+    /// Resets speed tracking and tells the fail-safe that no transfer is running. Every send and
+    /// receive outcome, success or failure, calls this.
     /// </summary>
     private void MarkTransferComplete()
     {

@@ -11,6 +11,6 @@ public sealed partial class InfoPage : Page
     public InfoPage()
     {
         InitializeComponent();
-        Services.AppServices.Log(LogLevel.Info, "UI", "PAGE_LOAD", "InfoPage loaded");
+        Services.AppServices.Log(LogLevel.Normal, "UI", "PAGE_LOAD", "InfoPage loaded");
     }
 }

@@ -11,6 +11,6 @@ public sealed partial class ProofExplainedPage : Page
     public ProofExplainedPage()
     {
         InitializeComponent();
-        Services.AppServices.Log(LogLevel.Info, "UI", "PAGE_LOAD", "ProofExplainedPage loaded");
+        Services.AppServices.Log(LogLevel.Normal, "UI", "PAGE_LOAD", "ProofExplainedPage loaded");
     }
 }

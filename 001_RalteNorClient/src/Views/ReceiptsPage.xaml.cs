@@ -30,7 +30,7 @@ public sealed partial class ReceiptsPage : Page
     {
         try
         {
-            var settings = new ReceiptVaultSettings();
+            var settings = AppServices.VaultSettings;
             _vault = new ReceiptVaultStore(
                 ReceiptVaultStore.GetDefaultPath(),
                 settings,
@@ -38,7 +38,7 @@ public sealed partial class ReceiptsPage : Page
         }
         catch (Exception ex)
         {
-            AppServices.Log(RalteNor.Core.Logging.LogLevel.Error, "UI", "VAULT_INIT_FAIL",
+            AppServices.Log(RalteNor.Core.Logging.LogLevel.Light, "UI", "VAULT_INIT_FAIL",
                 ex.Message, "UI_ERR_002");
         }
     }
@@ -55,7 +55,7 @@ public sealed partial class ReceiptsPage : Page
         var total = entries.Count;
         // All counts reflect the filtered list, not the whole vault.
         var sent = entries.Count(e => e.Role == TransferRole.Sender);
-        var received = entries.Count(e => e.Role == TransferRole.Recipient);
+        var received = entries.Count(e => e.Role == TransferRole.Receiver);
         var verified = entries.Count(e => e.ReceiptVerified);
 
         TotalCountText.Text = $"{total} kvitteringer";

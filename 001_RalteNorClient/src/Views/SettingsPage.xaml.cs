@@ -39,7 +39,7 @@ public sealed partial class SettingsPage : Page
         // Fills the log view before the open event below is logged, so that event is not yet
         // shown.
         RefreshLogView();
-        AppServices.Log(LogLevel.Debug, "UI", "SETTINGS_OPENED", "Settings page opened");
+        AppServices.Log(LogLevel.High, "UI", "SETTINGS_OPENED", "Settings page opened");
     }
 
     private void LoadGeneralInfo()
@@ -122,7 +122,7 @@ public sealed partial class SettingsPage : Page
             && int.TryParse(tagStr, out var bytes))
         {
             LocalSettingsHelper.SaveSetting("Transfer.ChunkSize", bytes);
-            AppServices.Log(LogLevel.Info, "UI.Settings", "CHUNK_SIZE_CHANGED", $"Chunk size set to {bytes}");
+            AppServices.Log(LogLevel.Normal, "UI.Settings", "CHUNK_SIZE_CHANGED", $"Chunk size set to {bytes}");
         }
     }
 
@@ -156,7 +156,7 @@ public sealed partial class SettingsPage : Page
         // Both dev endpoints are kept in the same offline state.
         AppServices.DevRelay.ReceiverOffline = ReceiverOfflineToggle.IsOn;
         AppServices.DevRendezvous.ReceiverOffline = ReceiverOfflineToggle.IsOn;
-        AppServices.Log(LogLevel.Info, "UI.Settings", "OFFLINE_TOGGLE", $"Receiver offline: {ReceiverOfflineToggle.IsOn}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "OFFLINE_TOGGLE", $"Receiver offline: {ReceiverOfflineToggle.IsOn}");
     }
 
     private void LoadNetworkSettings()
@@ -180,7 +180,7 @@ public sealed partial class SettingsPage : Page
 
         AppServices.UseDevTransport = UseDevTransportToggle.IsOn;
         UpdateTransportModeLabel();
-        AppServices.Log(LogLevel.Info, "UI.Settings", "TRANSPORT_MODE_CHANGED", $"Transport mode: {AppServices.CurrentTransportMode}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "TRANSPORT_MODE_CHANGED", $"Transport mode: {AppServices.CurrentTransportMode}");
     }
 
     private void ServerUrlTextBox_LostFocus(object sender, RoutedEventArgs e)
@@ -199,7 +199,7 @@ public sealed partial class SettingsPage : Page
         if (!string.IsNullOrEmpty(url))
         {
             AppServices.ServerBaseUrl = url;
-            AppServices.Log(LogLevel.Info, "UI.Settings", "SERVER_URL_CHANGED", "Server URL set");
+            AppServices.Log(LogLevel.Normal, "UI.Settings", "SERVER_URL_CHANGED", "Server URL set");
         }
     }
 
@@ -212,7 +212,7 @@ public sealed partial class SettingsPage : Page
         }
 
         AppServices.RequireTls = RequireTlsToggle.IsOn;
-        AppServices.Log(LogLevel.Info, "UI.Settings", "TLS_TOGGLE", $"Require TLS: {RequireTlsToggle.IsOn}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "TLS_TOGGLE", $"Require TLS: {RequireTlsToggle.IsOn}");
     }
 
     private void HttpTimeoutNumberBox_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
@@ -247,7 +247,7 @@ public sealed partial class SettingsPage : Page
 
         AppServices.EnableServerPinning = EnablePinningToggle.IsOn;
         UpdatePinningStatus();
-        AppServices.Log(LogLevel.Info, "UI.Settings", "PINNING_TOGGLE", $"Server pinning: {EnablePinningToggle.IsOn}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "PINNING_TOGGLE", $"Server pinning: {EnablePinningToggle.IsOn}");
     }
 
     private void PinnedSpkiTextBox_LostFocus(object sender, RoutedEventArgs e)
@@ -341,7 +341,7 @@ public sealed partial class SettingsPage : Page
         AppServices.SaveProfiles();
         RefreshProfileList();
         ProfileStatusText.Text = $"Profil '{name}' lagret.";
-        AppServices.Log(LogLevel.Info, "UI.Settings", "PROFILE_SAVED", $"Profile saved: {name}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "PROFILE_SAVED", $"Profile saved: {name}");
     }
 
     private void DeleteProfileButton_Click(object sender, RoutedEventArgs e)
@@ -395,7 +395,7 @@ public sealed partial class SettingsPage : Page
                 ProfileStatusText.Text = $"Aktiv profil: {active.Name}";
             }
 
-            AppServices.Log(LogLevel.Info, "UI.Settings", "PROFILE_ACTIVATED", $"Active profile: {name}");
+            AppServices.Log(LogLevel.Normal, "UI.Settings", "PROFILE_ACTIVATED", $"Active profile: {name}");
         }
     }
 
@@ -412,7 +412,7 @@ public sealed partial class SettingsPage : Page
         {
             ProfileStatusText.Text = $"[{pilotErr.Code}] {pilotErr.Message}";
             PinningStatusText.Text = $"[{pilotErr.Code}] {pilotErr.Message}";
-            AppServices.Log(LogLevel.Error, "UI.Settings", "PILOT_BLOCKED", pilotErr.Code, errorCode: pilotErr.Code);
+            AppServices.Log(LogLevel.Light, "UI.Settings", "PILOT_BLOCKED", pilotErr.Code, errorCode: pilotErr.Code);
             return true;
         }
 
@@ -421,7 +421,7 @@ public sealed partial class SettingsPage : Page
         {
             ProfileStatusText.Text = $"[{err.Code}] {err.Message}";
             PinningStatusText.Text = $"[{err.Code}] {err.Message}";
-            AppServices.Log(LogLevel.Error, "UI.Settings", "CONFIG_BLOCKED", err.Code, errorCode: err.Code);
+            AppServices.Log(LogLevel.Light, "UI.Settings", "CONFIG_BLOCKED", err.Code, errorCode: err.Code);
             return true;
         }
         return false;
@@ -542,7 +542,7 @@ public sealed partial class SettingsPage : Page
         AppServices.LogSink.CurrentLevel = newLevel;
         LocalSettingsHelper.SaveLogLevel(newLevel);
         UpdateLogLevelDescription(LogLevelComboBox.SelectedIndex);
-        AppServices.Log(LogLevel.Info, "UI.Settings", "LOG_LEVEL_CHANGED", $"Log level changed to {newLevel}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "LOG_LEVEL_CHANGED", $"Log level changed to {newLevel}");
     }
 
     /// <summary>
@@ -571,7 +571,7 @@ public sealed partial class SettingsPage : Page
         var dataPackage = new Windows.ApplicationModel.DataTransfer.DataPackage();
         dataPackage.SetText(json);
         Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
-        AppServices.Log(LogLevel.Debug, "UI.Settings", "LOG_JSON_COPIED", "Log JSON copied to clipboard");
+        AppServices.Log(LogLevel.High, "UI.Settings", "LOG_JSON_COPIED", "Log JSON copied to clipboard");
         CopyJsonButton.Content = "Kopiert!";
         // Puts the button label back 1.5 seconds later. The lambda resumes on the UI thread that
         // queued it, so setting Content there is allowed.
@@ -710,7 +710,7 @@ public sealed partial class SettingsPage : Page
                 TransportMode = AppServices.CurrentTransportMode,
                 IsConnected = false
             },
-            proofTimeInfoProvider: () =>
+            proofTimeProvider: () =>
             {
                 var enabled = LocalSettingsHelper.LoadString("ProofTime.Enabled", "true").Equals("true", StringComparison.OrdinalIgnoreCase);
                 var url = LocalSettingsHelper.LoadString("ProofTime.ProviderBaseUrl", "");
@@ -741,7 +741,7 @@ public sealed partial class SettingsPage : Page
                 UpdateChannel = LocalSettingsHelper.LoadString("Updates.Channel", "stable"),
                 AutoCheckUpdates = LocalSettingsHelper.LoadString("Updates.AutoCheckOnStart", "true").Equals("true", StringComparison.OrdinalIgnoreCase)
             },
-            exportPrefix: "prefix");
+            hashMaskMode: "prefix");
     }
 
     private async void ExportDiagnosticsButton_Click(object sender, RoutedEventArgs e)
@@ -771,13 +771,13 @@ public sealed partial class SettingsPage : Page
             {
                 await FileIO.WriteBytesAsync(file, bytes);
                 DiagnosticsStatusText.Text = $"Diagnostikk eksportert: {file.Name}";
-                AppServices.Log(LogLevel.Info, "UI.Diagnostics", "DIAGNOSTICS_EXPORTED", "Diagnostics zip exported.");
+                AppServices.Log(LogLevel.Normal, "UI.Diagnostics", "DIAGNOSTICS_EXPORTED", "Diagnostics zip exported.");
             }
         }
         catch (Exception ex)
         {
             DiagnosticsStatusText.Text = $"Feil under eksport: {ex.GetType().Name}";
-            AppServices.Log(LogLevel.Error, "UI.Diagnostics", "DIAGNOSTICS_EXPORT_FAILED", $"Diagnostics export failed: {ex.GetType().Name}", errorCode: "EXPORT_FAILED");
+            AppServices.Log(LogLevel.Light, "UI.Diagnostics", "DIAGNOSTICS_EXPORT_FAILED", $"Diagnostics export failed: {ex.GetType().Name}", errorCode: "EXPORT_FAILED");
         }
     }
 
@@ -799,7 +799,7 @@ public sealed partial class SettingsPage : Page
                 CopyDiagnosticsJsonButton.Content = "Kopier diagnostikk JSON";
             });
 
-            AppServices.Log(LogLevel.Info, "UI.Diagnostics", "DIAGNOSTICS_JSON_COPIED", "Diagnostics JSON copied to clipboard.");
+            AppServices.Log(LogLevel.Normal, "UI.Diagnostics", "DIAGNOSTICS_JSON_COPIED", "Diagnostics JSON copied to clipboard.");
         }
         catch (Exception ex)
         {
@@ -818,7 +818,7 @@ public sealed partial class SettingsPage : Page
         AppServices.PilotModeEnabled = PilotEnabledToggle.IsOn;
         // The pilot UI is refreshed at once so the badge and notices match the new state.
         UpdatePilotUI();
-        AppServices.Log(LogLevel.Info, "UI.Settings", "PILOT_TOGGLED", $"Pilot mode: {(PilotEnabledToggle.IsOn ? "ON" : "OFF")}");
+        AppServices.Log(LogLevel.Normal, "UI.Settings", "PILOT_TOGGLED", $"Pilot mode: {(PilotEnabledToggle.IsOn ? "ON" : "OFF")}");
     }
 
     private void PilotUnlockButton_Click(object sender, RoutedEventArgs e)
@@ -910,14 +910,14 @@ public sealed partial class SettingsPage : Page
             else
             {
                 // Document not found on disk — log only.
-                AppServices.Log(LogLevel.Info, "UI.Settings", "SUPPORT_DOC_MISSING", "Support doc not found at expected path");
+                AppServices.Log(LogLevel.Normal, "UI.Settings", "SUPPORT_DOC_MISSING", "Support doc not found at expected path");
             }
         }
         catch (Exception ex)
         {
             // Errors are logged at Info level with the exception message, and nothing is shown to
             // the user.
-            AppServices.Log(LogLevel.Info, "UI.Settings", "SUPPORT_DOC_ERR", ex.Message);
+            AppServices.Log(LogLevel.Normal, "UI.Settings", "SUPPORT_DOC_ERR", ex.Message);
         }
     }
 }

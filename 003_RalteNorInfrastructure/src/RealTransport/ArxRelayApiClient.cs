@@ -21,14 +21,16 @@ public sealed class ArxRelayApiClient : IDisposable
     public ArxRelayApiClient(
         string baseUrl,
         string fingerprint,
-        int httpTimeoutSeconds = 120)
+        int httpTimeoutSeconds = 120,
+        HttpMessageHandler? handler = null)
     {
         // Paths are appended with a leading slash, so a trailing slash here would produce "//" in
         // every URL.
         _baseUrl = baseUrl.TrimEnd('/');
         _fingerprint = fingerprint;
 
-        _http = new HttpClient
+        // A handler, when given, carries the server certificate pinning.
+        _http = new HttpClient(handler ?? new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(httpTimeoutSeconds),
         };
