@@ -45,7 +45,7 @@ api.MapPost("/session/join", (JoinBody body) =>
 api.MapGet("/session/{sid}/status", (string sid) =>
 {
     var session = FindSession(sid);
-    if (session is null) return Fail(404, "ARX-1004", "Ukjent sesjon");
+    if (session is null) return Fail(404, "ARX-1001", "Ukjent sesjon");
     var transfer = transfers.Values.FirstOrDefault(t => t.SessionId == sid);
     var status = session.Expired ? "expired"
         : !session.Joined ? "waiting"
@@ -57,7 +57,7 @@ api.MapGet("/session/{sid}/status", (string sid) =>
 api.MapPut("/session/{sid}/keys/{role}", (string sid, string role, KeysBody body) =>
 {
     var session = FindSession(sid);
-    if (session is null) return Fail(404, "ARX-1004", "Ukjent sesjon");
+    if (session is null) return Fail(404, "ARX-1001", "Ukjent sesjon");
     if (role is not ("sender" or "receiver")) return Fail(400, "ARX-1009", "Ukjent rolle");
     session.Keys[role] = body;
     return Ok(new { ecdhPublic = body.EcdhPublic, ecdsaPublic = body.EcdsaPublic });
@@ -66,16 +66,16 @@ api.MapPut("/session/{sid}/keys/{role}", (string sid, string role, KeysBody body
 api.MapGet("/session/{sid}/keys/{role}", (string sid, string role) =>
 {
     var session = FindSession(sid);
-    if (session is null) return Fail(404, "ARX-1004", "Ukjent sesjon");
+    if (session is null) return Fail(404, "ARX-1001", "Ukjent sesjon");
     return session.Keys.TryGetValue(role, out var keys)
         ? Ok(new { ecdhPublic = keys.EcdhPublic, ecdsaPublic = keys.EcdsaPublic })
-        : Fail(404, "ARX-1004", "Nøkler ikke publisert ennå");
+        : Fail(404, "ARX-1001", "Nøkler ikke publisert ennå");
 });
 
 api.MapPut("/session/{sid}/manifest", (string sid, ManifestBody body) =>
 {
     var session = FindSession(sid);
-    if (session is null) return Fail(404, "ARX-1004", "Ukjent sesjon");
+    if (session is null) return Fail(404, "ARX-1001", "Ukjent sesjon");
     session.Manifest = body;
     return Ok(new { manifestJson = body.ManifestJson, transferId = body.TransferId });
 });
@@ -84,14 +84,14 @@ api.MapGet("/session/{sid}/manifest", (string sid) =>
 {
     var manifest = FindSession(sid)?.Manifest;
     return manifest is null
-        ? Fail(404, "ARX-1004", "Manifest ikke publisert ennå")
+        ? Fail(404, "ARX-1001", "Manifest ikke publisert ennå")
         : Ok(new { manifestJson = manifest.ManifestJson, transferId = manifest.TransferId });
 });
 
 api.MapPost("/session/{sid}/transfer", (string sid, TransferBody body) =>
 {
     var session = FindSession(sid);
-    if (session is null || session.Expired) return Fail(404, "ARX-1004", "Ukjent eller utløpt sesjon");
+    if (session is null || session.Expired) return Fail(404, "ARX-1001", "Ukjent eller utløpt sesjon");
     if (body.TotalChunks <= 0) return Fail(400, "ARX-1009", "totalChunks må være større enn 0");
     var transfer = new Transfer(Guid.NewGuid().ToString("N")[..16], sid, body.Filename, body.TotalChunks);
     transfers[transfer.Id] = transfer;
@@ -101,17 +101,17 @@ api.MapPost("/session/{sid}/transfer", (string sid, TransferBody body) =>
 api.MapGet("/transfer/{tid}/status", (string tid) =>
     transfers.TryGetValue(tid, out var t)
         ? Ok(new { status = t.Complete ? "complete" : "uploading", filename = t.Filename })
-        : Fail(404, "ARX-1004", "Ukjent overføring"));
+        : Fail(404, "ARX-1001", "Ukjent overføring"));
 
 api.MapPut("/transfers/{tid}/chunks/{i:int}", async (string tid, int i, HttpRequest request) =>
 {
-    if (!transfers.TryGetValue(tid, out var transfer)) return Fail(404, "ARX-1004", "Ukjent overføring");
+    if (!transfers.TryGetValue(tid, out var transfer)) return Fail(404, "ARX-1001", "Ukjent overføring");
     if (i < 0 || i >= transfer.TotalChunks) return Fail(400, "ARX-1009", "Chunk-indeks utenfor overføringen");
     using var body = new MemoryStream();
     await request.Body.CopyToAsync(body);
     var data = body.ToArray();
     if (!string.Equals(request.Headers["X-Chunk-Hash"].ToString(), Hex(data), StringComparison.OrdinalIgnoreCase))
-        return Fail(400, "ARX-1002", "X-Chunk-Hash stemmer ikke med innholdet");
+        return Fail(400, "ARX-2003", "X-Chunk-Hash stemmer ikke med innholdet");
     if (!transfer.Chunks.TryAdd(i, data)) return Fail(409, "ARX-1008", "Chunk er allerede lagret");
     return Ok(new { chunkIndex = i, stored = true });
 });
@@ -126,7 +126,7 @@ api.MapGet("/transfers/{tid}/chunks/{i:int}", (string tid, int i, HttpResponse r
 
 api.MapGet("/transfers/{tid}/missing", (string tid) =>
 {
-    if (!transfers.TryGetValue(tid, out var transfer)) return Fail(404, "ARX-1004", "Ukjent overføring");
+    if (!transfers.TryGetValue(tid, out var transfer)) return Fail(404, "ARX-1001", "Ukjent overføring");
     var ranges = new List<int[]>();
     for (var i = 0; i < transfer.TotalChunks; i++)
     {
