@@ -15,7 +15,7 @@ public static class FingerprintService
 
     public static string GetOrCreateFingerprint() => Fingerprint.Value;
 
-    public static string GetDefaultKeyPath() =>
+    private static string GetDefaultKeyPath() =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "RalteNor.Filoverforing", "Keys", "device-keypair.json");

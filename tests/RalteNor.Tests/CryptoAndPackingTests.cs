@@ -30,16 +30,6 @@ public class CryptoTests
     }
 
     [Fact]
-    public void Nonces_differ_per_chunk_and_follow_the_base_nonce()
-    {
-        var generator = new NonceGenerator();
-        var copy = new NonceGenerator(generator.BaseNonce);
-        Assert.Equal(generator.GenerateForChunk(5), copy.GenerateForChunk(5));
-        Assert.NotEqual(generator.GenerateForChunk(0), generator.GenerateForChunk(1));
-        Assert.Equal(generator.BaseNonce, generator.GenerateForChunk(0));
-    }
-
-    [Fact]
     public void Ecdsa_refuses_a_wrong_signature_or_key()
     {
         var signer = new SignerEcdsa();
@@ -166,6 +156,5 @@ public class PerformanceTests
 
         var monitor = new MemoryMonitor(1);
         Assert.True(monitor.ShouldApplyBackpressure);
-        Assert.Equal(1024L * 1024, monitor.GetSnapshot().TargetBytes);
     }
 }

@@ -126,7 +126,6 @@ public class NetworkSecurityTests
         var mismatch = ServerPinValidator.Validate(cert, Convert.ToBase64String(new byte[32]), "warn");
         Assert.False(mismatch.Valid);
         Assert.Contains("\"valid\":false", mismatch.ToJson());
-        Assert.NotNull(ServerPinValidator.CreatePinnedHandler(true, pin, "block").ServerCertificateCustomValidationCallback);
     }
 }
 

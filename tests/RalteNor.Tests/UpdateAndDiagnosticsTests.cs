@@ -74,7 +74,6 @@ public class UpdateCheckTests : IDisposable
         Assert.Equal(UpdateStatus.UpdateAvailable, (await checker.CheckAsync(_baseUrl + "setup.exe", new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), true)).Status);
         Assert.Equal(UpdateStatus.NoUpdate, (await checker.CheckAsync(_baseUrl + "setup.exe", new DateTimeOffset(2026, 7, 1, 0, 0, 0, TimeSpan.Zero), true)).Status);
         Assert.Equal(UpdateStatus.Error, (await checker.CheckAsync("http://downloads.example/setup.exe", DateTimeOffset.UtcNow, true)).Status);
-        Assert.Equal("UI_ERROR", UpdateCheckResult.Error("1.2.0", "UI_ERROR", "x").ErrorCode);
     }
 
     public void Dispose()

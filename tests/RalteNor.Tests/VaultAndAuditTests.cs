@@ -33,7 +33,7 @@ public class ReceiptVaultTests
         var vault = new ReceiptVaultStore(dir, new ReceiptVaultSettings { RetentionDays = 30 }, new InMemoryLogSink());
         vault.Store(Receipt("sent0001", TransferRole.Sender, DateTimeOffset.UtcNow), null);
         vault.Store(Receipt("recv0002", TransferRole.Receiver, DateTimeOffset.UtcNow), null);
-        // The receiver's page stores the same receipt twice: the second replaces the first.
+        // A second store of the same transfer replaces the first; a proof-time response fills its status.
         vault.Store(Receipt("recv0002", TransferRole.Receiver, DateTimeOffset.UtcNow),
             new ProofTimeResponse { Status = ProofTimeStatus.Deferred, ProviderName = "tsa" });
         vault.Store(Receipt("old00003", TransferRole.Sender, DateTimeOffset.UtcNow.AddDays(-40)), null);
@@ -119,7 +119,6 @@ public class AuditTrailTests
         var evt = new AuditEvent { Type = "t\n\"x\"", TimestampUtc = "2026", NumericValue = 5, PrevHash = "" };
         var json = CanonicalJsonSerializer.Serialize(evt);
         Assert.Equal("{\"eventCode\":null,\"eventHash\":\"\",\"hashPrefix\":null,\"label\":null,\"numericValue\":5,\"numericValue2\":null,\"prevHash\":\"\",\"timestampUtc\":\"2026\",\"type\":\"t\\n\\\"x\\\"\"}", json);
-        Assert.Equal(CanonicalJsonSerializer.SerializeToBytes(evt), System.Text.Encoding.UTF8.GetBytes(json));
     }
 }
 

@@ -215,7 +215,7 @@ public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
             RelayApi = new ArxRelayApiClient(normalizedBaseUrl, fingerprint, HttpTimeoutSeconds,
                 ServerPinValidator.CreatePinnedHandler(enablePinning, pinnedSpki, pinningFailureMode));
             RealRendezvous = new RealRendezvousClient(RelayApi);
-            // Relay calls retry up to 5 times, 1000 ms apart.
+            // Relay calls retry up to 5 times, waiting 1000 ms and doubling the wait each time.
             RealRelay = new RealRelayClient(RelayApi, maxRetries: 5, baseRetryMs: 1000);
             rendezvous = RealRendezvous;
             relay = RealRelay;

@@ -915,7 +915,7 @@ public sealed partial class SettingsPage : Page
         }
         catch (Exception ex)
         {
-            // Errors are logged at Info level with the exception message, and nothing is shown to
+            // Errors are logged at Normal level with the exception message, and nothing is shown to
             // the user.
             AppServices.Log(LogLevel.Normal, "UI.Settings", "SUPPORT_DOC_ERR", ex.Message);
         }

@@ -7,8 +7,8 @@ namespace RalteNor.Core.Crypto;
 /// </summary>
 public sealed class CryptoProviderAesGcm : ICryptoProvider
 {
-    public const int NonceSize = 12;
-    public const int TagSize = 16;
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
 
     public CryptoResult Encrypt(ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> key, ReadOnlySpan<byte> associatedData)
         => EncryptWithNonce(plaintext, key, RandomNumberGenerator.GetBytes(NonceSize), associatedData);

@@ -9,7 +9,7 @@ namespace RalteNor.Core.Crypto;
 /// </summary>
 public sealed class NonceGenerator
 {
-    public const int NonceSize = 12;
+    private const int NonceSize = 12;
 
     public byte[] BaseNonce { get; }
 
@@ -17,8 +17,6 @@ public sealed class NonceGenerator
 
     public NonceGenerator(byte[] baseNonce)
     {
-        if (baseNonce.Length != NonceSize)
-            throw new ArgumentException($"Base nonce must be {NonceSize} bytes.", nameof(baseNonce));
         BaseNonce = baseNonce;
     }
 

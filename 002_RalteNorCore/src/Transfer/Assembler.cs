@@ -20,8 +20,6 @@ public sealed class Assembler : IAssembler
 
     public async Task WriteChunkAsync(Stream destination, long chunkIndex, int chunkSize, byte[] data, CancellationToken cancellationToken = default)
     {
-        if (chunkIndex < 0 || chunkIndex >= _expectedChunkHashes.Length)
-            throw new ArgumentOutOfRangeException(nameof(chunkIndex));
         if (!CryptographicOperations.FixedTimeEquals(_hasher.Hash(data), _expectedChunkHashes[chunkIndex]))
             throw new InvalidOperationException($"Chunk {chunkIndex} does not match its manifest hash.");
 

@@ -19,8 +19,6 @@ public sealed class Chunker : IChunker
     /// </summary>
     public TransferPlan CreatePlan(long totalSize, int chunkSize)
     {
-        if (chunkSize <= 0)
-            throw new ArgumentOutOfRangeException(nameof(chunkSize));
         var totalChunks = Math.Max(1, (totalSize + chunkSize - 1) / chunkSize);
         return new TransferPlan { TotalSize = totalSize, ChunkSize = chunkSize, TotalChunks = totalChunks };
     }

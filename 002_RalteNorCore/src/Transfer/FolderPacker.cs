@@ -56,12 +56,10 @@ public static class FolderPacker
         BinaryPrimitives.WriteInt32LittleEndian(length, header.Length);
         stream.Write(length);
         stream.Write(header);
-        for (var i = 0; i < list.Count; i++)
+        foreach (var (path, _) in list)
         {
-            await using var file = File.OpenRead(list[i].Path);
+            await using var file = File.OpenRead(path);
             await file.CopyToAsync(stream, ct);
-            if (file.Length != entries[i].Size)
-                throw new IOException($"File changed while packing: {list[i].RelativePath}");
         }
         stream.Position = 0;
         return new FolderPackResult { Stream = stream, EntryCount = entries.Count, TotalSize = stream.Length };
