@@ -473,6 +473,8 @@ public sealed class TransferOrchestrator
         });
 
         FireAndNotify(TransferMachineEvent.ManifestAcked);
+        // Saved before the upload too, so a send that stops midway is found as interrupted.
+        await PersistStateAsync(ct);
 
         _preparedTransfer.Progress.State = TransferState.Transferring;
         NotifyProgress();
@@ -641,6 +643,10 @@ public sealed class TransferOrchestrator
             ReceiptVerified = _receipt.VerifySignature(_signer),
             Role = TransferRole.Sender
         };
+
+        FireAndNotify(TransferMachineEvent.VerificationPassed);
+        FireAndNotify(TransferMachineEvent.ReceiptReceived);
+        await PersistStateAsync(ct);
 
         ReceiptReceived?.Invoke(_receipt);
 

@@ -153,6 +153,8 @@ public class PerformanceTests
         for (var i = 0; i < 5; i++) controller.RecordError();
         Assert.True(controller.CurrentParallelism < start);
         Assert.True(controller.CurrentParallelism >= 1);
+        // With adaptive off, a ceiling of 0 still leaves one chunk in flight.
+        Assert.Equal(1, new AdaptiveParallelismController(0, false).CurrentParallelism);
 
         var monitor = new MemoryMonitor(1);
         Assert.True(monitor.ShouldApplyBackpressure);

@@ -34,6 +34,10 @@ public class DevTransferTests
         Assert.True(receipt.VerifySignature(new SignerEcdsa()));
         Assert.True(receiver.LastStoredReceipt!.ReceiptVerified);
         Assert.True(sender.LastStoredReceipt!.ReceiptVerified);
+        // A finished send is saved as such, so HomePage's start-up check reports nothing.
+        var state = TransferSessionState.FromJson((await _storage.ReadAsync("transfer_session_state"))!);
+        Assert.Equal(TransferMachineState.Completed, state!.MachineState);
+        Assert.Null(FailSafeGuard.DetectIncomplete(state));
     }
 
     [Fact]
@@ -60,23 +64,26 @@ public class DevTransferTests
         Assert.Contains("expired", ex.Message);
     }
 
-    /// <summary>L5: state persisted midway is found as interrupted on start, and resumes.</summary>
+    /// <summary>L5: a send stopped during the upload is found as interrupted on start, and resumes.</summary>
     [Fact]
-    public async Task Persisted_state_is_found_as_interrupted_and_resumes()
+    public async Task Send_stopped_during_the_upload_is_found_as_interrupted_and_resumes()
     {
         var sender = TestSupport.Orchestrator(_rendezvous, _relay, _storage);
         var receiver = TestSupport.Orchestrator(_rendezvous, _relay, _storage);
         await receiver.JoinSessionAsync(await sender.CreateSessionAsync());
         await Task.WhenAll(sender.ExchangeKeysAsync(default, 50, 10_000), receiver.ExchangeKeysAsync(default, 50, 10_000));
+        using var stop = new CancellationTokenSource();
+        sender.ProgressChanged += p => { if (p.State == TransferState.Transferring) stop.Cancel(); };
 
-        await sender.PersistStateAsync();
+        var file = TestSupport.WriteFile(TestSupport.TempDir(), "big.bin", 5000);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sender.SendFilesAsync([file], stop.Token));
 
         // HomePage's start-up check reads this key.
         var state = TransferSessionState.FromJson((await _storage.ReadAsync("transfer_session_state"))!);
         Assert.NotNull(FailSafeGuard.DetectIncomplete(state));
         var resumed = TestSupport.Orchestrator(_rendezvous, _relay, _storage);
         Assert.True(await resumed.TryResumeAsync(sender.SessionId));
-        Assert.Equal(TransferMachineState.SessionReady, resumed.CurrentState);
+        Assert.Equal(TransferMachineState.Transferring, resumed.CurrentState);
         Assert.False(await resumed.TryResumeAsync("unknown-session"));
     }
 }

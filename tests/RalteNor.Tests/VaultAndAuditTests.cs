@@ -52,8 +52,10 @@ public class ReceiptVaultTests
         Assert.Equal(1, vault.RunRetention());
         Assert.True(vault.DeleteReceipt("sent0001"));
         Assert.False(vault.DeleteReceipt("sent0001"));
-        // A new store instance reads the same index back.
-        Assert.Equal(["recv0002"], new ReceiptVaultStore(dir, new ReceiptVaultSettings(), new InMemoryLogSink()).List().Select(e => e.TransferId));
+        // HomePage stores through its own instance; the Receipts page's list shows it on refresh.
+        new ReceiptVaultStore(dir, new ReceiptVaultSettings(), new InMemoryLogSink())
+            .Store(Receipt("home0004", TransferRole.Sender, DateTimeOffset.UtcNow), null);
+        Assert.Equal(["home0004", "recv0002"], vault.List().Select(e => e.TransferId).Order());
     }
 
     [Fact]

@@ -193,6 +193,10 @@ public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
                 pinningFailureMode = activeProfile.PinFailureMode;
             }
 
+            // Pilot mode can force TLS and pinning on, whatever the settings or profile say.
+            requireTls = PilotEnforcer.GetEffectiveRequireTls(requireTls);
+            enablePinning = PilotEnforcer.GetEffectivePinning(enablePinning);
+
             // TLS enforcement
             if (requireTls && !baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&
                 !baseUrl.Contains("localhost", StringComparison.OrdinalIgnoreCase) &&
@@ -213,7 +217,9 @@ public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
             RelayApi?.Dispose();
             var fingerprint = FingerprintService.GetOrCreateFingerprint();
             RelayApi = new ArxRelayApiClient(normalizedBaseUrl, fingerprint, HttpTimeoutSeconds,
-                ServerPinValidator.CreatePinnedHandler(enablePinning, pinnedSpki, pinningFailureMode));
+                ServerPinValidator.CreatePinnedHandler(enablePinning, pinnedSpki, pinningFailureMode,
+                    onMismatch: result => Log(LogLevel.Light, "Security", "PIN_MISMATCH",
+                        $"Server pin mismatch ({pinningFailureMode})", result.ErrorCode, result.ToJson())));
             RealRendezvous = new RealRendezvousClient(RelayApi);
             // Relay calls retry up to 5 times, waiting 1000 ms and doubling the wait each time.
             RealRelay = new RealRelayClient(RelayApi, maxRetries: 5, baseRetryMs: 1000);

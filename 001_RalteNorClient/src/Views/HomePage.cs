@@ -39,7 +39,8 @@ public sealed partial class HomePage : Page
         InitializeComponent();
         UpdateTransportModeChip();
         UpdateCodeInputForTransportMode();
-        CheckForIncompleteTransfer();
+        // The prompt needs the page's XamlRoot, so the check waits until the page is loaded.
+        Loaded += (_, _) => CheckForIncompleteTransfer();
         // These async calls are not awaited, because constructors can't await. Each one handles
         // its own exceptions except ShowOnboardingIfFirstRunAsync.
         CheckServerHealthAsync();
@@ -872,6 +873,7 @@ public sealed partial class HomePage : Page
             {
                 UpdateStatus("Avbrutt – motpart ikke godkjent", "#FF4444");
                 DropZone.Visibility = Visibility.Collapsed;
+                MarkTransferComplete();
             }
         }
         else
@@ -1125,7 +1127,7 @@ public sealed partial class HomePage : Page
     }
 
     /// <summary>
-    /// Runs from the constructor. Choosing "Forkast" deletes the saved state. Choosing "OK" keeps
+    /// Runs once the page is loaded. Choosing "Forkast" deletes the saved state. Choosing "OK" keeps
     /// it, so the same prompt appears again on the next start.
     /// </summary>
     private async void CheckForIncompleteTransfer()

@@ -35,6 +35,7 @@ public sealed partial class ReceiptsPage : Page
                 ReceiptVaultStore.GetDefaultPath(),
                 settings,
                 AppServices.LogSink);
+            _vault.RunRetention();
         }
         catch (Exception ex)
         {

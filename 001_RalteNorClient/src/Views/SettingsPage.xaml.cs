@@ -316,6 +316,11 @@ public sealed partial class SettingsPage : Page
 
     private void SaveProfileButton_Click(object sender, RoutedEventArgs e)
     {
+        if (CheckProfilesLocked())
+        {
+            return;
+        }
+
         var name = ProfileNameTextBox.Text?.Trim();
         if (string.IsNullOrWhiteSpace(name))
         {
@@ -346,6 +351,11 @@ public sealed partial class SettingsPage : Page
 
     private void DeleteProfileButton_Click(object sender, RoutedEventArgs e)
     {
+        if (CheckProfilesLocked())
+        {
+            return;
+        }
+
         var name = ProfileNameTextBox.Text?.Trim();
         if (string.IsNullOrWhiteSpace(name))
         {
@@ -397,6 +407,22 @@ public sealed partial class SettingsPage : Page
 
             AppServices.Log(LogLevel.Normal, "UI.Settings", "PROFILE_ACTIVATED", $"Active profile: {name}");
         }
+    }
+
+    /// <summary>
+    /// Pilot mode can lock the profile list: saving and deleting a profile are then refused.
+    /// </summary>
+    private bool CheckProfilesLocked()
+    {
+        if (!AppServices.PilotEnforcer.AreNetworkProfilesLocked)
+        {
+            return false;
+        }
+
+        var err = RalteNor.Core.Policies.ArxErrorCodes.PilotSettingLocked("NetworkProfiles");
+        ProfileStatusText.Text = $"[{err.Code}] {err.Message}";
+        AppServices.Log(LogLevel.Light, "UI.Settings", "PILOT_BLOCKED", err.Code, errorCode: err.Code);
+        return true;
     }
 
     /// <summary>
@@ -538,7 +564,14 @@ public sealed partial class SettingsPage : Page
             return;
         }
 
-        var newLevel = (LogLevel)LogLevelComboBox.SelectedIndex;
+        // Pilot mode caps the level; a higher choice is moved down to the cap, which runs this
+        // handler again with the capped index.
+        var newLevel = (LogLevel)AppServices.PilotEnforcer.GetEffectiveMaxLogLevelIndex(LogLevelComboBox.SelectedIndex);
+        if ((int)newLevel != LogLevelComboBox.SelectedIndex)
+        {
+            LogLevelComboBox.SelectedIndex = (int)newLevel;
+            return;
+        }
         AppServices.LogSink.CurrentLevel = newLevel;
         LocalSettingsHelper.SaveLogLevel(newLevel);
         UpdateLogLevelDescription(LogLevelComboBox.SelectedIndex);

@@ -33,8 +33,8 @@ public sealed class AdaptiveParallelismController
         _maxParallelism = Math.Max(1, maxParallelism);
         _enabled = enabled;
         // Adaptive mode starts at half the ceiling, for example 4 gives 2, and climbs from there;
-        // otherwise it starts at the raw value.
-        _currentParallelism = enabled ? Math.Max(1, maxParallelism / 2) : maxParallelism;
+        // otherwise it starts at the ceiling.
+        _currentParallelism = enabled ? Math.Max(1, maxParallelism / 2) : _maxParallelism;
     }
 
     public int CurrentParallelism

@@ -88,13 +88,15 @@ public sealed class ReceiptVaultStore
     }
 
     /// <summary>
-    /// Lists entries newest first. Each filter left null matches everything: the text is looked
-    /// for in the transfer id, session id, hash prefix and role label.
+    /// Lists entries newest first, from the index as it is on disk now, so receipts stored by
+    /// another instance show. Each filter left null matches everything: the text is looked for in
+    /// the transfer id, session id, hash prefix and role label.
     /// </summary>
     public IReadOnlyList<ReceiptIndexEntry> List(string? filter = null, TransferRole? role = null, DateTimeOffset? since = null)
     {
         lock (_lock)
         {
+            _index = LoadIndex();
             return _index.Entries
                 .Where(e => string.IsNullOrWhiteSpace(filter)
                     || e.TransferId.Contains(filter.Trim(), StringComparison.OrdinalIgnoreCase)
