@@ -72,16 +72,37 @@ public class ReceiptVaultTests
     }
 
     [Fact]
-    public void Qr_proof_summary_of_a_stored_receipt_encodes_to_a_matrix()
+    public void Qr_code_of_a_stored_receipt_reads_back_with_a_qr_reader()
     {
-        var summary = QrProofSummary.FromReceipt(Receipt("qr000001", TransferRole.Receiver, DateTimeOffset.UtcNow));
+        var vault = new ReceiptVaultStore(TestSupport.TempDir(), new ReceiptVaultSettings(), new InMemoryLogSink());
+        vault.Store(Receipt("qr000001", TransferRole.Receiver, DateTimeOffset.UtcNow), null);
+        var receipt = vault.GetReceipt("qr000001")!;
+        var summary = QrProofSummary.FromReceipt(receipt);
         Assert.Equal("qr000001", QrProofSummary.FromJson(summary.ToJson())!.TransferId);
         Assert.StartsWith("RalteNor bevis | ID: qr000001", summary.ToCopySummary());
 
-        var matrix = QrEncoder.Encode(summary.ToJson());
-        Assert.Equal(matrix.GetLength(0), matrix.GetLength(1));
-        Assert.True(matrix.GetLength(0) >= 21);
-        Assert.True(matrix[0, 0]);
+        // The Receipts page encodes the summary (version 7 or more), or the full hash (version 1-6).
+        Assert.True(QrEncoder.Encode(summary.ToJson()).GetLength(0) >= 45);
+        Assert.Equal(summary.ToJson(), ReadQr(QrEncoder.Encode(summary.ToJson())));
+        Assert.True(QrEncoder.Encode(receipt.FullHash).GetLength(0) <= 41);
+        Assert.Equal(receipt.FullHash, ReadQr(QrEncoder.Encode(receipt.FullHash)));
+    }
+
+    /// <summary>Draws the matrix as the page does, 4 pixels a module inside a white margin, and scans it.</summary>
+    private static string? ReadQr(bool[,] matrix)
+    {
+        const int scale = 4, margin = 16;
+        var width = matrix.GetLength(0) * scale + 2 * margin;
+        var pixels = Enumerable.Repeat((byte)255, width * width).ToArray();
+        for (var i = 0; i < pixels.Length; i++)
+        {
+            int y = (i / width - margin) / scale, x = (i % width - margin) / scale;
+            if (i / width >= margin && i % width >= margin && y < matrix.GetLength(0) && x < matrix.GetLength(0) && matrix[y, x])
+                pixels[i] = 0;
+        }
+        var image = new ZXing.BinaryBitmap(new ZXing.Common.HybridBinarizer(
+            new ZXing.RGBLuminanceSource(pixels, width, width, ZXing.RGBLuminanceSource.BitmapFormat.Gray8)));
+        return new ZXing.QrCode.QRCodeReader().decode(image)?.Text;
     }
 }
 

@@ -41,11 +41,11 @@ public static class QrEncoder
         PlaceTimingPatterns(matrix, reserved, size);
         ReserveFormatAreas(reserved, size);
 
-        // This places the module at row 8, column 4*version+9, which is the same as size-8, just
-        // beside the format area.
+        // The dark module sits at row 4*version+9, which is the same as size-8, in column 8, just
+        // above the lower-left format area.
         var darkModule = 4 * version + 9;
-        matrix[8, darkModule] = true;
-        reserved[8, darkModule] = true;
+        matrix[darkModule, 8] = true;
+        reserved[darkModule, 8] = true;
 
         // Alignment patterns that would overlap the finder corners are skipped by the IsFinderArea
         // check below.
@@ -71,7 +71,7 @@ public static class QrEncoder
 
         // Every function pattern has to be reserved before data is placed, because PlaceDataBits
         // fills only cells that are not reserved.
-        var dataBits = EncodeDataBits(bytes, version);
+        var dataBits = AddErrorCorrection(EncodeDataBits(bytes, version), version);
         PlaceDataBits(matrix, reserved, dataBits, size);
 
         // Only one mask, pattern (r+c)%2, is used, so the format bits written afterwards must
@@ -80,6 +80,10 @@ public static class QrEncoder
 
         // Format info goes in after masking, so that the mask does not flip it.
         PlaceFormatInfo(matrix, size);
+        if (version >= 7)
+        {
+            PlaceVersionInfo(matrix, version, size);
+        }
 
         return matrix;
     }
@@ -210,19 +214,18 @@ public static class QrEncoder
     {
         if (version == 1) return Array.Empty<int>();
 
-        // Example: version 7 gives numAlign 2 and maxPos 34, step 14, so the positions are 6, 20
-        // and 34.
+        // The last pattern sits at size-7. Example: version 7 gives numAlign 2 and maxPos 38,
+        // step 16, so the positions are 6, 22 and 38.
         var numAlign = version / 7 + 1;
-        var maxPos = 4 * version + 6;
+        var maxPos = 4 * version + 10;
         var firstPos = 6;
 
         var positions = new List<int> { firstPos };
 
         if (numAlign > 1)
         {
-            var step = (maxPos - firstPos) / numAlign;
-            // Adding step % 2 rounds an odd step up to the next even number.
-            var adjustedStep = step + (step % 2);
+            // The standard's even step between the inner patterns; version 32 is its one exception.
+            var adjustedStep = version == 32 ? 26 : (version * 4 + numAlign * 2 + 3) / (numAlign * 2) * 2;
 
             for (var i = numAlign - 1; i >= 1; i--)
             {
@@ -307,6 +310,103 @@ public static class QrEncoder
         return bits;
     }
 
+    /// <summary>
+    /// Splits the data codewords into the level-L blocks of the version, adds each block's
+    /// Reed–Solomon codewords and interleaves them: the data codewords block by block, column by
+    /// column, then the error-correction codewords the same way.
+    /// </summary>
+    private static List<bool> AddErrorCorrection(List<bool> dataBits, int version)
+    {
+        // Entry v holds the level-L value for version v+1.
+        var ecPerBlockTable = new[] { 7, 10, 15, 20, 26, 18, 20, 24, 30, 18, 20, 24, 26, 30, 22, 24, 28, 30, 28, 28, 28, 28, 30, 30, 26, 28, 30, 30, 30, 30, 30, 30, 30, 30, 30, 30, 30, 30, 30, 30 };
+        var blockCountTable = new[] { 1, 1, 1, 1, 1, 2, 2, 2, 2, 4, 4, 4, 4, 4, 6, 6, 6, 6, 7, 8, 8, 9, 9, 10, 12, 12, 12, 13, 14, 15, 16, 17, 18, 19, 19, 20, 21, 22, 24, 25 };
+        var blockCount = blockCountTable[version - 1];
+
+        var data = new byte[dataBits.Count / 8];
+        for (var i = 0; i < dataBits.Count; i++)
+        {
+            if (dataBits[i]) data[i / 8] |= (byte)(0x80 >> (i % 8));
+        }
+
+        // The short blocks come first; the last data.Length % blockCount blocks hold one codeword
+        // more.
+        var shortLength = data.Length / blockCount;
+        var firstLong = blockCount - data.Length % blockCount;
+        var dataBlocks = new List<byte[]>();
+        var ecBlocks = new List<byte[]>();
+        var offset = 0;
+        for (var b = 0; b < blockCount; b++)
+        {
+            var block = data[offset..(offset + shortLength + (b >= firstLong ? 1 : 0))];
+            offset += block.Length;
+            dataBlocks.Add(block);
+            ecBlocks.Add(ReedSolomonRemainder(block, ecPerBlockTable[version - 1]));
+        }
+
+        var bits = new List<bool>();
+        foreach (var blocks in new[] { dataBlocks, ecBlocks })
+        {
+            for (var i = 0; i < blocks[^1].Length; i++)
+            {
+                foreach (var block in blocks.Where(block => i < block.Length))
+                {
+                    for (var bit = 7; bit >= 0; bit--)
+                    {
+                        bits.Add(((block[i] >> bit) & 1) == 1);
+                    }
+                }
+            }
+        }
+
+        return bits;
+    }
+
+    /// <summary>
+    /// The remainder of data(x)·x^degree divided by the generator (x-α^0)(x-α^1)…(x-α^(degree-1))
+    /// over GF(256).
+    /// </summary>
+    private static byte[] ReedSolomonRemainder(byte[] data, int degree)
+    {
+        // Generator coefficients, highest power first, its leading 1 left out.
+        var generator = new byte[degree];
+        generator[degree - 1] = 1;
+        byte root = 1;
+        for (var i = 0; i < degree; i++)
+        {
+            for (var j = 0; j < degree; j++)
+            {
+                generator[j] = GfMultiply(generator[j], root);
+                if (j + 1 < degree) generator[j] ^= generator[j + 1];
+            }
+            root = GfMultiply(root, 2);
+        }
+
+        var remainder = new byte[degree];
+        foreach (var b in data)
+        {
+            var factor = (byte)(b ^ remainder[0]);
+            Array.Copy(remainder, 1, remainder, 0, degree - 1);
+            remainder[degree - 1] = 0;
+            for (var i = 0; i < degree; i++)
+            {
+                remainder[i] ^= GfMultiply(generator[i], factor);
+            }
+        }
+        return remainder;
+    }
+
+    /// <summary>Multiplication in GF(256) modulo x^8 + x^4 + x^3 + x^2 + 1.</summary>
+    private static byte GfMultiply(byte x, byte y)
+    {
+        var product = 0;
+        for (var i = 7; i >= 0; i--)
+        {
+            product = (product << 1) ^ ((product >> 7) * 0x11D);
+            product ^= ((y >> i) & 1) * x;
+        }
+        return (byte)product;
+    }
+
     private static int GetTotalDataBits(int version)
     {
         // Entry v holds the data codewords for version v+1. The result is multiplied by 8 to give
@@ -371,30 +471,51 @@ public static class QrEncoder
 
     private static void PlaceFormatInfo(bool[,] matrix, int size)
     {
-        // This 15-bit word is written unchanged. Row1/col1 list the module positions around the
-        // top-left finder.
+        // This 15-bit word is written unchanged, bit 0 first. Row1/col1 list the module positions
+        // around the top-left finder.
         var formatBits = 0b111011111000100;
         var row1 = new[] { 0, 1, 2, 3, 4, 5, 7, 8, 8, 8, 8, 8, 8, 8, 8 };
         var col1 = new[] { 8, 8, 8, 8, 8, 8, 8, 8, 7, 5, 4, 3, 2, 1, 0 };
 
         for (var i = 0; i < 15; i++)
         {
-            var bit = ((formatBits >> (14 - i)) & 1) == 1;
+            var bit = ((formatBits >> i) & 1) == 1;
             matrix[row1[i], col1[i]] = bit;
         }
 
-        for (var i = 0; i < 7; i++)
+        for (var i = 0; i < 8; i++)
         {
-            var bit = ((formatBits >> (14 - i)) & 1) == 1;
+            var bit = ((formatBits >> i) & 1) == 1;
             matrix[8, size - 1 - i] = bit;
         }
 
-        // Bits 7..14 go into column 8 rows size-8..size-1; bits 0..6 go along row 8 on the right
-        // side.
-        for (var i = 7; i < 15; i++)
+        // Bits 0..7 go along row 8 on the right side; bits 8..14 go into column 8 rows
+        // size-7..size-1, below the dark module.
+        for (var i = 8; i < 15; i++)
         {
-            var bit = ((formatBits >> (14 - i)) & 1) == 1;
+            var bit = ((formatBits >> i) & 1) == 1;
             matrix[size - 15 + i, 8] = bit;
+        }
+    }
+
+    /// <summary>
+    /// Writes the 6 version bits and their 12-bit BCH remainder (generator 0x1F25) into the two
+    /// 6x3 areas beside the top-right and lower-left finders, bit 0 first.
+    /// </summary>
+    private static void PlaceVersionInfo(bool[,] matrix, int version, int size)
+    {
+        var remainder = version;
+        for (var i = 0; i < 12; i++)
+        {
+            remainder = (remainder << 1) ^ ((remainder >> 11) * 0x1F25);
+        }
+        var versionBits = version << 12 | remainder;
+
+        for (var i = 0; i < 18; i++)
+        {
+            var bit = ((versionBits >> i) & 1) == 1;
+            matrix[i / 3, size - 11 + i % 3] = bit;
+            matrix[size - 11 + i % 3, i / 3] = bit;
         }
     }
 }
