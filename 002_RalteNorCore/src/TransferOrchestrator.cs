@@ -439,6 +439,8 @@ public sealed class TransferOrchestrator
         _preparedTransfer = await engine.PrepareAsync(
             packResult.Stream, _sessionId, _sessionKey,
             ecdsaKeyPair.PublicKey, ecdsaKeyPair.PrivateKey, ct);
+        // The chunks are read; closing the archive deletes its temporary file.
+        await packResult.Stream.DisposeAsync();
 
         FireAndNotify(TransferMachineEvent.SendManifest);
 
@@ -544,13 +546,12 @@ public sealed class TransferOrchestrator
                         {
                             _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_FAIL", Message = $"Chunk {chunkIndex}: push failed (success=false), attempt {attempt}" });
                         }
-                        // After attempt 200 (201 pushes in total) the loop gives up without
-                        // throwing. The chunk stays unsent, the completed count is not
-                        // incremented, and the remaining flow continues.
+                        // After attempt 200 (201 pushes in total) the loop gives up and throws, so
+                        // the send fails before any state is saved or a receipt is built.
                         if (attempt >= max429Retries)
                         {
                             _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_EXHAUSTED", Message = $"Chunk {chunkIndex}: push exhausted after 200 retries" });
-                            break;
+                            throw new IOException($"Chunk {chunkIndex}: push exhausted after 200 retries.");
                         }
                         // Bump shared backoff (quieter log: only log chunk 0)
                         if (chunkIndex == 0 && attempt % 10 == 0)
@@ -762,15 +763,17 @@ public sealed class TransferOrchestrator
             // Fetch chunk, retrying if not available yet
             byte[]? chunkData = null;
             var retries = 0;
-            // Each chunk is retried up to 30 times at 500 ms intervals, about 15 seconds, before
-            // the whole receive fails with a timeout. Chunks are fetched strictly in order.
+            // Each chunk is retried at 500 ms intervals for up to timeoutMs, as long as the wait for
+            // the manifest, so a sender still backing off (up to 30 s between pushes) is waited
+            // for. Then the whole receive fails with a timeout. Chunks are fetched strictly in
+            // order.
             while (chunkData == null)
             {
                 chunkData = await _relay.FetchChunkAsync(_sessionId, i, ct);
                 if (chunkData == null)
                 {
                     retries++;
-                    if (retries > 30)
+                    if (retries * 500L > timeoutMs)
                     {
                         throw new TimeoutException($"Chunk {i} not available after {retries} retries.");
                     }

@@ -88,6 +88,7 @@ public class FolderPackerTests
         var b = TestSupport.WriteFile(folder, Path.Combine("x", "y", "b.txt"), 0);
 
         var packed = await FolderPacker.PackAsync(folder);
+        using var archive = packed.Stream;
         Assert.Equal(2, packed.EntryCount);
         Assert.Equal(["a.txt", "x/y/b.txt"], (await FolderPacker.ReadHeaderAsync(packed.Stream)).Select(e => e.RelativePath));
 
@@ -103,6 +104,7 @@ public class FolderPackerTests
     {
         var dir = TestSupport.TempDir();
         var packed = await FolderPacker.PackFilesAsync([TestSupport.WriteFile(dir, Path.Combine("deep", "c.bin"), 10)]);
+        using var archive = packed.Stream;
         Assert.Equal("c.bin", (await FolderPacker.ReadHeaderAsync(packed.Stream)).Single().RelativePath);
 
         var evil = new MemoryStream();
@@ -143,6 +145,24 @@ public class PerformanceTests
 
         var hashes = await new BoundedChunkPipeline(new InMemoryLogSink()).ComputeHashesAsync(new MemoryStream(data), plan, hasher);
         Assert.Equal(SHA256.HashData(data), hashes.FullHash);
+    }
+
+    [Fact]
+    public async Task Pipeline_reports_a_failed_upload_or_encryption_instead_of_hanging()
+    {
+        var hasher = new HasherSha256();
+        PipelineConfig Config(byte[] key, Func<EncryptedChunkItem, CancellationToken, Task> upload) => new()
+        {
+            Source = new MemoryStream(new byte[3000]), Plan = new Chunker(hasher).CreatePlan(3000, 100), SessionId = "s",
+            SessionKey = key, Crypto = new CryptoProviderAesGcm(), Hasher = hasher, NonceGenerator = new NonceGenerator(),
+            UploadFunc = upload,
+        };
+        var pipeline = new BoundedChunkPipeline(new InMemoryLogSink(), 1);
+
+        await Assert.ThrowsAsync<IOException>(() => pipeline.RunAsync(Config(RandomNumberGenerator.GetBytes(32),
+            (_, _) => throw new IOException("nettverksfeil"))).WaitAsync(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => pipeline.RunAsync(Config(new byte[5],
+            (_, _) => Task.CompletedTask)).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

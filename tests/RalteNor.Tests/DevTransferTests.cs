@@ -88,18 +88,23 @@ public class DevTransferTests
     }
 }
 
-/// <summary>L1 with a folder: its tree of relative paths survives the transfer.</summary>
+/// <summary>
+/// L1 with a folder: its tree of relative paths survives the transfer, and the receiver keeps
+/// waiting for a chunk the relay holds back for 20 s, as while a sender backs off (up to 30 s).
+/// </summary>
 public class DevFolderTransferTests
 {
     [Fact]
     public async Task Sends_a_folder_with_a_subfolder()
     {
         var rendezvous = new DevRendezvousClient(50, 0.0);
-        var relay = new DevRelayClient(50, 0.0, 60);
+        var relay = new DevRelayClient(50, 0.0, 60) { ReceiverOffline = true };
         var storage = new InMemoryStorage();
         var folder = Path.Combine(TestSupport.TempDir(), "docs");
         var top = TestSupport.WriteFile(folder, "top.txt", 1200);
         var nested = TestSupport.WriteFile(folder, Path.Combine("sub", "nested.txt"), 3000);
+        // The sender waits 30 s for the dev relay's status in any case; the receiver sees no chunk for 20 s of it.
+        _ = Task.Delay(20_000).ContinueWith(_ => relay.ReceiverOffline = false);
 
         var (received, _) = await TestSupport.TransferAsync(
             TestSupport.Orchestrator(rendezvous, relay, storage), TestSupport.Orchestrator(rendezvous, relay, storage),

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using RalteNor.Core;
 using RalteNor.Core.Crypto;
 using RalteNor.Core.Keys;
@@ -79,6 +80,10 @@ public class RelayTransferTests : IClassFixture<RelayServerFixture>
         Assert.Null(await relay.FetchChunkAsync(sessionId, 1));
         Assert.Equal([1, 2, 3], await relay.FetchChunkAsync(sessionId, 2));
         await Assert.ThrowsAsync<ArxRelayException>(() => relay.PushChunkAsync(sessionId, transferId, 7, [1], 0));
+
+        // A transfer the relay does not know (expired, say) has every chunk still to send.
+        relay.SetTransferId("unknown");
+        Assert.Equal([0L, 1L, 2L], await relay.GetMissingChunksAsync(sessionId, 3));
     }
 }
 
@@ -113,5 +118,16 @@ public class DeviceIdentityTests
 
         var signer = new SignerEcdsa();
         Assert.True(signer.Verify("x"u8, signer.Sign("x"u8, rotated.PrivateKey), manager.ExportPublicKey()));
+
+        // A key protector that fails for a moment leaves the stored keypair as it is.
+        var stored = File.ReadAllText(path);
+        Assert.ThrowsAny<CryptographicException>(() => new DeviceKeypairManager(path, new InMemoryLogSink(), new FailingProtector()).GetOrCreate());
+        Assert.Equal(stored, File.ReadAllText(path));
+    }
+
+    private sealed class FailingProtector : IKeyProtector
+    {
+        public byte[] Protect(byte[] plaintext) => plaintext;
+        public byte[] Unprotect(byte[] protectedData) => throw new CryptographicException("Nøkkellageret er låst.");
     }
 }

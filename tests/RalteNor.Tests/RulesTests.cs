@@ -77,6 +77,10 @@ public class StateMachineTests
         Assert.Equal(new HashSet<TransferMachineEvent> { TransferMachineEvent.SessionEstablished, TransferMachineEvent.Error }, machine.PermittedTriggers);
         Assert.True(machine.Fire(TransferMachineEvent.Error));
         Assert.Equal(TransferMachineState.Failed, TransferStateMachine.FromPersistable(machine.ToPersistable()).CurrentState);
+
+        var verified = TransferStateMachine.FromPersistable(new PersistableState<TransferMachineState> { State = TransferMachineState.ReceiptReceived });
+        Assert.True(verified.Fire(TransferMachineEvent.Error));
+        Assert.Equal(TransferMachineState.Failed, verified.CurrentState);
     }
 
     [Fact]

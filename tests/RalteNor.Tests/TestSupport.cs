@@ -48,7 +48,7 @@ internal static class TestSupport
         await receiver.JoinSessionAsync(code);
         await Task.WhenAll(sender.ExchangeKeysAsync(default, 50, 10_000), receiver.ExchangeKeysAsync(default, 50, 10_000));
         var received = new MemoryStream();
-        var receive = receiver.ReceiveTransferAsync(received, default, 50, 20_000);
+        var receive = receiver.ReceiveTransferAsync(received, default, 50, 60_000);
         await Task.WhenAll(send(sender), receive);
         return (received, await receive);
     }

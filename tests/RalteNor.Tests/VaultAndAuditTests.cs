@@ -132,6 +132,13 @@ public class AuditTrailTests
         Assert.False(result.IsValid);
         Assert.Equal(0, result.FailedAtEventIndex);
 
+        // A chain file that cannot be parsed is neither replaced by a new chain nor reported as missing.
+        File.WriteAllText(path, "{\"transferId\":\"transfer1\",\"events\":[{");
+        Assert.ThrowsAny<JsonException>(() => store.AppendEvent("transfer1", "TransferFailed"));
+        Assert.Equal("{\"transferId\":\"transfer1\",\"events\":[{", File.ReadAllText(path));
+        Assert.False(store.Verify("transfer1").IsValid);
+        Assert.NotEqual("Audit chain not found", store.Verify("transfer1").ErrorMessage);
+
         Assert.True(store.Delete("transfer1"));
         Assert.Equal(0, store.Count);
     }
@@ -214,6 +221,21 @@ public class ProofTimeTests
         down.Status = ProofTimeStatus.Ok;
         Assert.Equal(1, await service.ProcessDeferredQueueAsync());
         Assert.Equal(0, service.PendingCount);
+    }
+
+    [Fact]
+    public void Unreadable_queue_file_is_logged_and_kept()
+    {
+        var dir = TestSupport.TempDir();
+        const string broken = "[{\"TransferId\":\"t1\",\"AnchorHash\":";
+        File.WriteAllText(Path.Combine(dir, "proof-time-queue.json"), broken);
+        var log = new InMemoryLogSink();
+
+        var queue = new ProofTimeQueue(dir, 10, log);
+        Assert.True(queue.Enqueue("t2", "hash", Proof()));
+
+        Assert.Contains(log.GetEvents(), e => e.EventCode == "QUEUE_LOAD_FAIL");
+        Assert.Contains(Directory.GetFiles(dir), f => File.ReadAllText(f) == broken);
     }
 
     [Fact]

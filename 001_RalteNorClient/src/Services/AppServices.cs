@@ -212,9 +212,9 @@ public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
                 normalizedBaseUrl += "/api/v1";
             }
 
-            // Each call replaces the shared API client and disposes the previous one, so
-            // orchestrators made earlier lose their client.
-            RelayApi?.Dispose();
+            // Each call replaces the shared API client. The previous one is disposed only when no
+            // transfer is running, so an orchestrator still using it keeps its client.
+            if (!FailSafe.IsTransferActive) RelayApi?.Dispose();
             var fingerprint = FingerprintService.GetOrCreateFingerprint();
             RelayApi = new ArxRelayApiClient(normalizedBaseUrl, fingerprint, HttpTimeoutSeconds,
                 ServerPinValidator.CreatePinnedHandler(enablePinning, pinnedSpki, pinningFailureMode,

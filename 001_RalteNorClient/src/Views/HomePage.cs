@@ -334,10 +334,12 @@ public sealed partial class HomePage : Page
                 ProgressTitle.Text = "Venter på avsender...";
             });
 
-            // The whole transfer is buffered in memory before anything is written to disk, so peak
-            // memory use grows with the size of the transfer. The stream holds a FolderPacker
-            // archive: a header listing the entries, followed by their data.
-            var tempStream = new System.IO.MemoryStream();
+            // The whole transfer is buffered in a temporary file, deleted when the stream is
+            // closed, before anything is saved, so it is not bounded by what a MemoryStream can
+            // hold (2 GB). The stream holds a FolderPacker archive: a header listing the entries,
+            // followed by their data.
+            var tempStream = new System.IO.FileStream(System.IO.Path.GetTempFileName(), System.IO.FileMode.Create,
+                System.IO.FileAccess.ReadWrite, System.IO.FileShare.None, 81920, System.IO.FileOptions.DeleteOnClose);
             var receipt = await _orchestrator.ReceiveTransferAsync(tempStream);
             // The stream is rewound after receiving so the header can be read from the start, and
             // rewound again after the header read so UnpackAsync also starts at offset 0. Without

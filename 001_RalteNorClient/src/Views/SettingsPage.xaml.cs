@@ -242,6 +242,7 @@ public sealed partial class SettingsPage : Page
     {
         if (CheckFailSafeBlock("Security.EnableServerPinning"))
         {
+            EnablePinningToggle.IsOn = AppServices.EnableServerPinning;
             return;
         }
 
@@ -254,6 +255,7 @@ public sealed partial class SettingsPage : Page
     {
         if (CheckFailSafeBlock("Security.PinnedServerSpkiSha256"))
         {
+            PinnedSpkiTextBox.Text = AppServices.PinnedServerSpkiSha256;
             return;
         }
 
@@ -266,6 +268,12 @@ public sealed partial class SettingsPage : Page
     {
         if (PinFailureModeComboBox.SelectedItem is ComboBoxItem item && item.Tag is string tagStr)
         {
+            if (CheckFailSafeBlock("Security.PinFailureMode"))
+            {
+                PinFailureModeComboBox.SelectedIndex = AppServices.PinFailureMode == "warn" ? 1 : 0;
+                return;
+            }
+
             AppServices.PinFailureMode = tagStr;
         }
     }
@@ -381,9 +389,11 @@ public sealed partial class SettingsPage : Page
         if (ActiveProfileComboBox.SelectedItem is ComboBoxItem item && item.Tag is string name)
         {
             // The block is checked only after a profile item is selected. A blocked selection
-            // leaves the combo showing the new profile while the store keeps the old one active.
+            // puts the combo back on the profile the store keeps active.
             if (CheckFailSafeBlock("NetworkProfiles.Active"))
             {
+                ActiveProfileComboBox.SelectedItem = ActiveProfileComboBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i =>
+                    string.Equals(i.Tag as string, AppServices.ProfileStore.ActiveProfileName, StringComparison.OrdinalIgnoreCase));
                 return;
             }
 
@@ -848,6 +858,16 @@ public sealed partial class SettingsPage : Page
 
     private void PilotEnabledToggle_Toggled(object sender, RoutedEventArgs e)
     {
+        // While pilot mode is enforced, only an admin unlock lets it be turned off.
+        if (!PilotEnabledToggle.IsOn && AppServices.PilotEnforcer.IsActive && !AppServices.PilotEnforcer.IsAdminUnlocked)
+        {
+            var err = RalteNor.Core.Policies.ArxErrorCodes.PilotSettingLocked("Pilot.Enabled");
+            PilotAdminStatusText.Text = $"[{err.Code}] {err.Message}";
+            AppServices.Log(LogLevel.Light, "UI.Settings", "PILOT_BLOCKED", err.Code, errorCode: err.Code);
+            PilotEnabledToggle.IsOn = true;
+            return;
+        }
+
         AppServices.PilotModeEnabled = PilotEnabledToggle.IsOn;
         // The pilot UI is refreshed at once so the badge and notices match the new state.
         UpdatePilotUI();

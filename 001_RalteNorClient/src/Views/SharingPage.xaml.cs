@@ -14,6 +14,9 @@ public sealed partial class SharingPage : Page
     /// </summary>
     private const string DownloadUrl = "https://transfer.example/RalteNor-Setup-1.0.0.exe";
 
+    /// <summary>The copy button's own label, taken before the first "Kopiert!" replaces it.</summary>
+    private string? _copyLinkLabel;
+
     public SharingPage()
     {
         InitializeComponent();
@@ -28,11 +31,10 @@ public sealed partial class SharingPage : Page
         // Visual feedback on the button
         if (CopyLinkButton.Content is StackPanel p && p.Children.Count > 1 && p.Children[1] is TextBlock tb)
         {
-            var original = tb.Text;
+            var original = _copyLinkLabel ??= tb.Text;
             tb.Text = "Kopiert!";
             // The text is restored on the dispatcher after the delay because the TextBlock may
-            // only be touched from the UI thread; a second click within 1.5 s captures "Kopiert!"
-            // as the original.
+            // only be touched from the UI thread.
             _ = DispatcherQueue.TryEnqueue(async () =>
             {
                 await Task.Delay(1500);

@@ -79,8 +79,9 @@ public sealed class AuditTrailStore
             var chain = LoadChain(transferId);
             if (chain is null)
             {
-                // A missing or unreadable chain file yields a fresh chain. That event then becomes
-                // the new first event with an empty PrevHash, and any earlier events are not kept.
+                // A missing chain file yields a fresh chain. That event then becomes the first
+                // event with an empty PrevHash. An unreadable file throws in LoadChain instead, so
+                // it is never overwritten.
                 chain = new AuditChain { TransferId = transferId, CreatedAtUtc = DateTimeOffset.UtcNow.ToString("O") };
             }
 
@@ -132,7 +133,13 @@ public sealed class AuditTrailStore
     {
         lock (_lock)
         {
-            var chain = LoadChain(transferId);
+            AuditChain? chain;
+            // A chain file that cannot be read or parsed fails verification; it is not missing.
+            try { chain = LoadChain(transferId); }
+            catch (Exception ex)
+            {
+                return new AuditVerificationResult { IsValid = false, TransferId = transferId, ErrorMessage = $"Audit chain unreadable: {ex.GetType().Name}" };
+            }
             if (chain is null)
                 return new AuditVerificationResult { IsValid = false, TransferId = transferId, ErrorMessage = "Audit chain not found" };
 
@@ -368,11 +375,11 @@ public sealed class AuditTrailStore
         try
         {
             var json = File.ReadAllText(path);
-            // Any read or parse failure reports the chain as absent. Verify then returns "not
-            // found" rather than a hash error.
+            // Only a file gone since the check above reports the chain as absent. Any other read
+            // or parse failure is thrown, so AppendEvent never starts a new chain over it.
             return JsonSerializer.Deserialize(json, AuditJsonContext.Default.AuditChain);
         }
-        catch { return null; }
+        catch (FileNotFoundException) { return null; }
     }
 
     private void SaveChain(AuditChain chain)

@@ -31,8 +31,8 @@ public sealed class BuildInfo
         }
         var metadata = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "BuildDate");
         var buildDate = metadata?.Key == "BuildDate" ? metadata.Value ?? "unknown" : "unknown";
-        // Always reports "Release", whatever configuration built the assembly.
-        var configuration = "Release";
+        // The configuration that built the assembly, as the SDK records it.
+        var configuration = assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "unknown";
         return new BuildInfo { Version = version, GitCommit = gitCommit, BuildDate = buildDate, Configuration = configuration };
     }
 

@@ -39,8 +39,9 @@ public sealed class DeviceKeypairManager
         if (_cached is not null)
             return _cached;
 
-        // Any read, parse, base64 or unprotect failure falls through to generating a fresh
-        // keypair, which replaces the stored file and gives the device a new id.
+        // A file whose JSON or base64 cannot be parsed falls through to generating a fresh keypair,
+        // which replaces the stored file and gives the device a new id. A read or unprotect
+        // failure is thrown instead, so a keypair that is only out of reach for now is kept.
         if (File.Exists(_storePath))
         {
             try
@@ -81,6 +82,7 @@ public sealed class DeviceKeypairManager
                     Message = "Failed to load device keypair: " + ex.GetType().Name,
                     ErrorCode = "KEYS_ERR_001"
                 });
+                if (ex is not (JsonException or FormatException)) throw;
             }
         }
 
@@ -193,8 +195,8 @@ public sealed class DeviceKeypairManager
     private byte[] UnprotectKey(string protectedBase64)
     {
         var protectedBytes = Convert.FromBase64String(protectedBase64);
-        // A file written without a protector cannot be read by a manager that has one, and vice
-        // versa; the load then fails and a new keypair replaces it.
+        // A file written without a protector cannot be read by a manager that has one; the
+        // protector's error is then thrown and the file is kept.
         if (_keyProtector is not null)
             return _keyProtector.Unprotect(protectedBytes);
 

@@ -63,7 +63,8 @@ public sealed class BoundedChunkPipeline
         var readTask = Task.Run(async () =>
         {
             // The finally block completes the writer even on failure or cancellation, so the
-            // encrypt stage's loop ends instead of waiting forever.
+            // encrypt stage's loop ends instead of waiting forever. TryComplete, because a failed
+            // encrypt stage may have closed this channel already.
             try
             {
                 var chunker = new Chunker(config.Hasher);
@@ -85,7 +86,7 @@ public sealed class BoundedChunkPipeline
             }
             finally
             {
-                readToEncrypt.Writer.Complete();
+                readToEncrypt.Writer.TryComplete();
             }
         }, ct);
 
@@ -115,11 +116,17 @@ public sealed class BoundedChunkPipeline
                     }, ct);
                 }
             }
+            catch
+            {
+                // Closing the read channel wakes a read stage blocked on it, so it stops too.
+                readToEncrypt.Writer.TryComplete();
+                throw;
+            }
             finally
             {
                 // Completing this writer lets the upload loop finish once every encrypted chunk is
                 // drained.
-                encryptToUpload.Writer.Complete();
+                encryptToUpload.Writer.TryComplete();
             }
         }, ct);
 
@@ -127,22 +134,33 @@ public sealed class BoundedChunkPipeline
         var uploadTask = Task.Run(async () =>
         {
             // Upload calls run one after another in this single loop, not in parallel.
-            await foreach (var item in encryptToUpload.Reader.ReadAllAsync(ct))
+            try
             {
-                await config.UploadFunc(item, ct);
-                _log.Write(new LogEvent
+                await foreach (var item in encryptToUpload.Reader.ReadAllAsync(ct))
                 {
-                    Level = LogLevel.FullDebug,
-                    Module = "Performance",
-                    EventCode = "CHUNK_PIPELINE_UPLOADED",
-                    Message = $"Chunk {item.ChunkIndex} uploaded via pipeline",
-                });
+                    await config.UploadFunc(item, ct);
+                    _log.Write(new LogEvent
+                    {
+                        Level = LogLevel.FullDebug,
+                        Module = "Performance",
+                        EventCode = "CHUNK_PIPELINE_UPLOADED",
+                        Message = $"Chunk {item.ChunkIndex} uploaded via pipeline",
+                    });
+                }
+            }
+            catch
+            {
+                // Closing the encrypt channel wakes an encrypt stage blocked on it, which in turn
+                // closes the read channel.
+                encryptToUpload.Writer.TryComplete();
+                throw;
             }
         }, ct);
 
-        // WhenAll surfaces a failure from any stage; an upload failure leaves the earlier stages
-        // blocked on full channels unless the token is cancelled.
-        await Task.WhenAll(readTask, encryptTask, uploadTask);
+        // A failed stage closes the channel feeding it, so the earlier stages stop with
+        // ChannelClosedException. The stages are listed from the last to the first, so the failed
+        // stage comes before the ones it stopped and its own exception is the one rethrown.
+        await Task.WhenAll(uploadTask, encryptTask, readTask);
 
         _log.Write(new LogEvent
         {

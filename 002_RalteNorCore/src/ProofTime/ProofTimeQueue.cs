@@ -52,9 +52,9 @@ public sealed class ProofTimeQueue
     {
         lock (_lock)
         {
-            // Completed and Failed items still count toward _maxItems, so the queue can report
-            // full until PurgeCompleted runs, and Failed items are never purged.
-            if (_items.Count >= _maxItems)
+            // Completed items still count toward _maxItems, so the queue can report full until
+            // PurgeCompleted runs. Failed items are never purged, so they do not count.
+            if (_items.Count(i => i.Status != DeferredStatus.Failed) >= _maxItems)
             {
                 _log.Write(new LogEvent
                 {
@@ -215,10 +215,16 @@ public sealed class ProofTimeQueue
                 // A JSON null in the file yields an empty queue instead of a null list.
                 _items = JsonSerializer.Deserialize<List<DeferredAnchorItem>>(json) ?? new();
             }
-            catch
+            catch (Exception ex)
             {
-                // A corrupt file is dropped silently and replaced by an empty queue, and the next
-                // Save overwrites it.
+                // An unreadable file is logged and moved aside, so the next Save does not overwrite
+                // the proofs it holds. The queue starts empty.
+                _log.Write(new LogEvent
+                {
+                    Level = LogLevel.Light, Module = "ProofTime", EventCode = "QUEUE_LOAD_FAIL",
+                    Message = "Failed to load queue, kept as .corrupt: " + ex.GetType().Name
+                });
+                File.Move(_queueFilePath, _queueFilePath + ".corrupt", overwrite: true);
                 _items = new();
             }
         }
@@ -236,9 +242,10 @@ public sealed class ProofTimeQueue
                 Directory.CreateDirectory(dir);
 
             var json = JsonSerializer.Serialize(_items, new JsonSerializerOptions { WriteIndented = true });
-            // The file is written in place, so a crash partway through can leave a file that Load
-            // later discards.
-            File.WriteAllText(_queueFilePath, json);
+            // Written to a .tmp file first and then moved over the queue file, so a crash partway
+            // through leaves the previous file whole.
+            File.WriteAllText(_queueFilePath + ".tmp", json);
+            File.Move(_queueFilePath + ".tmp", _queueFilePath, overwrite: true);
         }
         catch (Exception ex)
         {

@@ -129,7 +129,11 @@ public sealed class TransferStateJournal : IDisposable
         }
 
         if (!File.Exists(JournalPath))
+        {
+            // Appends continue after the snapshot's last entry, so a later replay keeps them.
+            _sequenceNumber = snapshot?.LastSequenceNumber + 1 ?? 0;
             return snapshot; // snapshot-only is still useful
+        }
 
         // With no snapshot, replay starts from sequence 0 and maxSeq starts at -1, so an empty
         // journal yields LastSequenceNumber -1 and the next append gets 0.

@@ -235,6 +235,7 @@ public sealed class TransferStateMachine : IStateMachine<TransferMachineState, T
             [(TransferMachineState.Paused, TransferMachineEvent.Error)]             = TransferMachineState.Failed,
             [(TransferMachineState.Resuming, TransferMachineEvent.Error)]           = TransferMachineState.Failed,
             [(TransferMachineState.Verifying, TransferMachineEvent.Error)]          = TransferMachineState.Failed,
+            [(TransferMachineState.ReceiptReceived, TransferMachineEvent.Error)]    = TransferMachineState.Failed,
 
             // Reset → Idle from terminal states
             [(TransferMachineState.Completed, TransferMachineEvent.Reset)]          = TransferMachineState.Idle,

@@ -51,7 +51,9 @@ public static class FolderPacker
         var entries = list.Select(f => new FolderEntry { RelativePath = f.RelativePath, Size = new FileInfo(f.Path).Length }).ToList();
         var header = JsonSerializer.SerializeToUtf8Bytes(entries, FolderEntryListContext.Default.ListFolderEntry);
 
-        var stream = new MemoryStream();
+        // A temporary file, deleted when the stream is closed, holds the archive, so its size is
+        // not bounded by what a MemoryStream can hold (2 GB).
+        var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose);
         var length = new byte[4];
         BinaryPrimitives.WriteInt32LittleEndian(length, header.Length);
         stream.Write(length);

@@ -205,9 +205,10 @@ public sealed class ArxRelayApiClient : IDisposable
         string transferId, CancellationToken ct = default)
     {
         var resp = await GetMissingChunksAsync(transferId, ct);
-        // Any failed or empty response reads as "nothing missing". Callers cannot tell this apart
-        // from a complete transfer.
-        if (!resp.Ok || resp.Data is null) return Array.Empty<int>();
+        // A failed or empty response throws, so it is never read as "nothing missing".
+        if (!resp.Ok || resp.Data is null)
+            throw new ArxRelayException(resp.Error?.Code ?? "ARX-5001",
+                resp.Error?.Message ?? "Missing chunks query failed", resp.Error?.Retryable ?? false);
         return ParseMissingChunks(resp.Data);
     }
 

@@ -231,11 +231,9 @@ public sealed class RealRelayClient : IRelayClient, IDisposable
         try
         {
             var missing = await _api.GetMissingChunkIndicesAsync(_transferId, cancellationToken);
-            // An error envelope yields an empty list here, which reads as "nothing missing". Only
-            // a thrown HttpRequestException falls back to resending all chunks.
             return missing.Select(i => (long)i).ToList();
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or ArxRelayException)
         {
             // Network transient / timeout: conservatively assume everything is missing
             var all = new List<long>();
