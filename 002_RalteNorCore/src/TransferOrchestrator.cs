@@ -547,7 +547,7 @@ public sealed class TransferOrchestrator
                             _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_FAIL", Message = $"Chunk {chunkIndex}: push failed (success=false), attempt {attempt}" });
                         }
                         // After attempt 200 (201 pushes in total) the loop gives up and throws, so
-                        // the send fails before any state is saved or a receipt is built.
+                        // the send fails before the finished state is saved or a receipt is built.
                         if (attempt >= max429Retries)
                         {
                             _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_EXHAUSTED", Message = $"Chunk {chunkIndex}: push exhausted after 200 retries" });
