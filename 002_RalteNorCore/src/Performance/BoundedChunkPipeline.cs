@@ -158,9 +158,13 @@ public sealed class BoundedChunkPipeline
         }, ct);
 
         // A failed stage closes the channel feeding it, so the earlier stages stop with
-        // ChannelClosedException. The stages are listed from the last to the first, so the failed
-        // stage comes before the ones it stopped and its own exception is the one rethrown.
-        await Task.WhenAll(uploadTask, encryptTask, readTask);
+        // ChannelClosedException. Task.WhenAll reports faults in the order they happen, so once all
+        // stages have ended they are awaited from the last to the first: the failed stage comes
+        // before the ones it stopped and its own exception is the one rethrown.
+        await Task.WhenAll(uploadTask, encryptTask, readTask).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+        await uploadTask;
+        await encryptTask;
+        await readTask;
 
         _log.Write(new LogEvent
         {
