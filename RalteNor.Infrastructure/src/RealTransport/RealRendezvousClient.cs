@@ -9,7 +9,7 @@ using RalteNor.Core.Security;
 namespace RalteNor.Infrastructure.RealTransport;
 
 /// <summary>
-/// Real rendezvous client using ArxRelayApiClient with Ed25519 fingerprint.
+/// Real rendezvous client using ArxRelayApiClient with the device fingerprint.
 /// </summary>
 public sealed class RealRendezvousClient : IRendezvousClient, IDisposable
 {
