@@ -446,17 +446,16 @@ public sealed class TransferOrchestrator
 
         // Register transfer on relay — returns transfer_id
         var manifestJson = _preparedTransfer.Manifest.ToJson();
-        // The relay is registered with the lowercase hex of the full payload hash under the name
-        // manifestHash. The stored receipt's ManifestHash is a different value: the SHA-256 of the
-        // manifest JSON.
-        var manifestHash = Convert.ToHexString(_preparedTransfer.FullHash).ToLowerInvariant();
+        // The relay is registered with the lowercase hex of the full payload hash as its file hash.
+        // The stored receipt's ManifestHash is a different value: the SHA-256 of the manifest JSON.
+        var fileHash = Convert.ToHexString(_preparedTransfer.FullHash).ToLowerInvariant();
         var transferId = await _relay.RegisterTransferAsync(
             _sessionId,
             bundleName + ".arx",
             "application/octet-stream",
             _preparedTransfer.Plan.TotalSize,
             (int)_preparedTransfer.Plan.TotalChunks,
-            manifestHash,
+            fileHash,
             ct);
 
         // Publish manifest + transfer_id to rendezvous
@@ -550,8 +549,8 @@ public sealed class TransferOrchestrator
                         // the send fails before the finished state is saved or a receipt is built.
                         if (attempt >= max429Retries)
                         {
-                            _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_EXHAUSTED", Message = $"Chunk {chunkIndex}: push exhausted after 200 retries" });
-                            throw new IOException($"Chunk {chunkIndex}: push exhausted after 200 retries.");
+                            _log.Write(new LogEvent { Level = LogLevel.Light, Module = "Orchestrator", EventCode = "CHUNK_PUSH_EXHAUSTED", Message = $"Chunk {chunkIndex}: push exhausted after {max429Retries} retries" });
+                            throw new IOException($"Chunk {chunkIndex}: push exhausted after {max429Retries} retries.");
                         }
                         // Bump shared backoff (quieter log: only log chunk 0)
                         if (chunkIndex == 0 && attempt % 10 == 0)
@@ -618,26 +617,25 @@ public sealed class TransferOrchestrator
         }
 
         // Build sender receipt (separate from receiver's signature)
-        var senderKeys = ecdsaKeyPair;
         // The sender receipt is built even when the server never confirmed completion. The final
         // log line reflects which case happened.
         _receipt = ReceiptBuilder.BuildSenderReceipt(
             _sessionId, Convert.ToBase64String(_preparedTransfer.FullHash),
             _preparedTransfer.Plan.TotalChunks,
-            senderKeys.PublicKey, senderKeys.PrivateKey, _signer);
+            ecdsaKeyPair.PublicKey, ecdsaKeyPair.PrivateKey, _signer);
 
         // Hash manifest for the stored receipt
-        var senderReceiptHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_preparedTransfer.Manifest.ToJson()))).ToLowerInvariant();
+        var manifestHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_preparedTransfer.Manifest.ToJson()))).ToLowerInvariant();
 
         LastStoredReceipt = new StoredReceipt
         {
             TransferId = transferId,
             SessionId = _sessionId,
             FullHash = Convert.ToBase64String(_preparedTransfer.FullHash),
-            ManifestHash = senderReceiptHash,
+            ManifestHash = manifestHash,
             TotalChunks = _preparedTransfer.Plan.TotalChunks,
             TotalBytes = _preparedTransfer.Plan.TotalSize,
-            SenderPubKey = Convert.ToBase64String(senderKeys.PublicKey),
+            SenderPubKey = Convert.ToBase64String(ecdsaKeyPair.PublicKey),
             ReceiverPubKey = _peerEcdsaPublicKey != null ? Convert.ToBase64String(_peerEcdsaPublicKey) : string.Empty,
             ReceiptSignature = _receipt.ReceiptSignature,
             CompletedAtUtc = _receipt.CompletedAtUtc.ToString("O"),

@@ -103,8 +103,6 @@ public sealed class AuditTrailStore
                 safeHashPrefix = safeHashPrefix[..12];
             }
 
-            var safeLabel = label;
-
             var evt = new AuditEvent
             {
                 Type = eventType,
@@ -113,7 +111,7 @@ public sealed class AuditTrailStore
                 NumericValue = numericValue,
                 NumericValue2 = numericValue2,
                 HashPrefix = safeHashPrefix,
-                Label = safeLabel,
+                Label = label,
                 PrevHash = prevHash,
             };
 
@@ -220,46 +218,46 @@ public sealed class AuditTrailStore
             var chain = LoadChain(transferId);
             if (chain is null) return null;
 
-            var sb = new List<string>();
-            sb.Add("═══════════════════════════════════════════");
-            sb.Add("   AREX DIGITALIS – SPORINGSLOGG");
-            sb.Add("═══════════════════════════════════════════");
-            sb.Add("");
-            sb.Add($"Overførings-ID:  {chain.TransferId}");
-            sb.Add($"Opprettet:       {chain.CreatedAtUtc}");
-            sb.Add($"Hendelser:       {chain.Events.Count}");
-            sb.Add("");
+            var lines = new List<string>();
+            lines.Add("═══════════════════════════════════════════");
+            lines.Add("   AREX DIGITALIS – SPORINGSLOGG");
+            lines.Add("═══════════════════════════════════════════");
+            lines.Add("");
+            lines.Add($"Overførings-ID:  {chain.TransferId}");
+            lines.Add($"Opprettet:       {chain.CreatedAtUtc}");
+            lines.Add($"Hendelser:       {chain.Events.Count}");
+            lines.Add("");
 
             for (var i = 0; i < chain.Events.Count; i++)
             {
                 var evt = chain.Events[i];
-                sb.Add($"── Hendelse {i + 1}: {evt.Type} ──");
-                sb.Add($"  Tidspunkt:     {evt.TimestampUtc}");
-                if (evt.EventCode is not null) sb.Add($"  Hendelseskode: {evt.EventCode}");
-                if (evt.NumericValue.HasValue) sb.Add($"  Verdi:         {evt.NumericValue}");
-                if (evt.NumericValue2.HasValue) sb.Add($"  Verdi2:        {evt.NumericValue2}");
-                if (evt.HashPrefix is not null) sb.Add($"  Hash-prefix:   {evt.HashPrefix}");
-                if (evt.Label is not null) sb.Add($"  Etikett:       {evt.Label}");
+                lines.Add($"── Hendelse {i + 1}: {evt.Type} ──");
+                lines.Add($"  Tidspunkt:     {evt.TimestampUtc}");
+                if (evt.EventCode is not null) lines.Add($"  Hendelseskode: {evt.EventCode}");
+                if (evt.NumericValue.HasValue) lines.Add($"  Verdi:         {evt.NumericValue}");
+                if (evt.NumericValue2.HasValue) lines.Add($"  Verdi2:        {evt.NumericValue2}");
+                if (evt.HashPrefix is not null) lines.Add($"  Hash-prefix:   {evt.HashPrefix}");
+                if (evt.Label is not null) lines.Add($"  Etikett:       {evt.Label}");
                 // An empty PrevHash is shown as "(start)". Hashes are shortened to 12 characters
                 // for display only.
-                sb.Add($"  Forrige hash:  {(string.IsNullOrEmpty(evt.PrevHash) ? "(start)" : evt.PrevHash[..Math.Min(12, evt.PrevHash.Length)] + "...")}");
-                sb.Add($"  Hendelseshash: {evt.EventHash[..Math.Min(12, evt.EventHash.Length)]}...");
-                sb.Add("");
+                lines.Add($"  Forrige hash:  {(string.IsNullOrEmpty(evt.PrevHash) ? "(start)" : evt.PrevHash[..Math.Min(12, evt.PrevHash.Length)] + "...")}");
+                lines.Add($"  Hendelseshash: {evt.EventHash[..Math.Min(12, evt.EventHash.Length)]}...");
+                lines.Add("");
             }
 
             var verification = VerifyChain(chain);
-            sb.Add("── Verifisering ──");
-            sb.Add($"  Status: {(verification.IsValid ? "OK – Kjeden er intakt" : "FEIL – Kjeden er manipulert")}");
+            lines.Add("── Verifisering ──");
+            lines.Add($"  Status: {(verification.IsValid ? "OK – Kjeden er intakt" : "FEIL – Kjeden er manipulert")}");
             if (!verification.IsValid && verification.ErrorMessage is not null)
-                sb.Add($"  Detaljer: {verification.ErrorMessage}");
+                lines.Add($"  Detaljer: {verification.ErrorMessage}");
 
-            sb.Add("");
-            sb.Add("═══════════════════════════════════════════");
-            sb.Add("  Generert av RalteNor v1");
-            sb.Add($"  Eksportert: {DateTimeOffset.UtcNow:O}");
-            sb.Add("═══════════════════════════════════════════");
+            lines.Add("");
+            lines.Add("═══════════════════════════════════════════");
+            lines.Add("  Generert av RalteNor v1");
+            lines.Add($"  Eksportert: {DateTimeOffset.UtcNow:O}");
+            lines.Add("═══════════════════════════════════════════");
 
-            return string.Join(Environment.NewLine, sb);
+            return string.Join(Environment.NewLine, lines);
         }
     }
 

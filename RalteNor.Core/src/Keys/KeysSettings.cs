@@ -11,7 +11,7 @@ public sealed class KeysSettings
     public static KeysSettings LoadFrom(SettingsStore store) => new()
     {
         DeviceKeypairEnabled = store.Get(SettingKeys.DeviceKeypairEnabled, "true").Equals("true", StringComparison.OrdinalIgnoreCase),
-        RotationDays = int.TryParse(store.Get(SettingKeys.RotationDays, "365"), out var neue) ? neue : 365,
+        RotationDays = int.TryParse(store.Get(SettingKeys.RotationDays, "365"), out var days) ? days : 365,
         ExportAllowed = store.Get(SettingKeys.ExportAllowed, "false").Equals("true", StringComparison.OrdinalIgnoreCase)
     };
 

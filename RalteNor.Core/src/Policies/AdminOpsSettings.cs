@@ -1,7 +1,7 @@
 namespace RalteNor.Core.Policies;
 
 /// <summary>
-/// AdminOps settings per RC-010 §5.
+/// AdminOps settings.
 /// </summary>
 public sealed class AdminOpsSettings
 {

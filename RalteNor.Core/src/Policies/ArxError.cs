@@ -4,18 +4,18 @@ using System.Text.Json.Serialization;
 namespace RalteNor.Core.Policies;
 
 /// <summary>
-/// Structured error envelope per RC-007 §7.4.
+/// Structured error envelope.
 /// Every error in the system carries this shape.
 /// </summary>
 public sealed class ArxError
 {
-    /// <summary>Error code from RalteNor.ErrorCodes (e.g., "PQ_TX_ERR_071").</summary>
+    /// <summary>Error code from <see cref="ArxErrorCodes"/> (e.g., "ARX-1001").</summary>
     [JsonPropertyName("code")] public string Code { get; init; } = string.Empty;
 
     /// <summary>Human-readable log lookup string.</summary>
     [JsonPropertyName("message")] public string Message { get; init; } = string.Empty;
 
-    /// <summary>AdminOps category from RC-010 §2.</summary>
+    /// <summary>AdminOps category.</summary>
     [JsonPropertyName("category")] public string Category { get; init; } = string.Empty;
 
     /// <summary>Whether the client should retry this operation.</summary>

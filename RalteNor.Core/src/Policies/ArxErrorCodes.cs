@@ -98,7 +98,7 @@ public static class ArxErrorCodes
     public static ArxError TransferTooLarge(long bytes, long maxBytes) => new()
     {
         Code = "ARX-4001",
-        Message = $"Overføringen er for stor: {(FormatBytes(bytes))} overstiger grensen på {FormatBytes(maxBytes)}",
+        Message = $"Overføringen er for stor: {FormatBytes(bytes)} overstiger grensen på {FormatBytes(maxBytes)}",
         Category = "policy", Retryable = false,
         Details = $"Maks tillatt: {maxBytes} bytes"
     };

@@ -32,9 +32,9 @@ public sealed class PolicySettings
         // The stored fallback strings match the property defaults; 53687091200 is 50 × 1024³.
         return new PolicySettings
         {
-            ClientMaxTransferBytes = long.TryParse(store.Get(Keys.ClientMaxTransferBytes, "53687091200"), out var cbtb) ? cbtb : 50L * 1024 * 1024 * 1024,
+            ClientMaxTransferBytes = long.TryParse(store.Get(Keys.ClientMaxTransferBytes, "53687091200"), out var cmtb) ? cmtb : 50L * 1024 * 1024 * 1024,
             ClientMaxFiles = long.TryParse(store.Get(Keys.ClientMaxFiles, "200000"), out var cmf) ? cmf : 200_000,
-            ServerMaxTransferBytes = long.TryParse(store.Get(Keys.ServerMaxTransferBytes, "53687091200"), out var smbtb) ? smbtb : 50L * 1024 * 1024 * 1024,
+            ServerMaxTransferBytes = long.TryParse(store.Get(Keys.ServerMaxTransferBytes, "53687091200"), out var smtb) ? smtb : 50L * 1024 * 1024 * 1024,
             SessionTtlMinutes = int.TryParse(store.Get(Keys.SessionTtlMinutes, "120"), out var sttl) ? sttl : 120,
             BlockIfReceiverOfflineTooLongMinutes = int.TryParse(store.Get(Keys.BlockIfReceiverOfflineTooLongMinutes, "1440"), out var bior) ? bior : 1440,
         };

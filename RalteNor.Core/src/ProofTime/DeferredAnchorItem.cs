@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RalteNor.Core.ProofTime;
 
 /// <summary>
-/// Item in the deferred anchoring queue per RC-007 §9.2 step 4.
+/// Item in the deferred anchoring queue.
 /// Persisted locally until provider becomes available.
 /// </summary>
 public sealed class DeferredAnchorItem

@@ -7,7 +7,7 @@ namespace RalteNor.Core.ProofTime;
 /// Computes the deterministic anchor hash from a completed transfer proof.
 /// The anchor hash is what gets sent to the provider — it binds the proof to external time.
 ///
-/// Per RC-007 §9.2 step 1: AnchorHash = SHA-256(canonical(TransferProofV1))
+/// AnchorHash = SHA-256(canonical(TransferProofV1))
 /// </summary>
 public static class ProofTimeAnchor
 {

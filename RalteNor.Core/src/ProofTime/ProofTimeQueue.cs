@@ -4,7 +4,7 @@ using RalteNor.Core.Logging;
 namespace RalteNor.Core.ProofTime;
 
 /// <summary>
-/// Deferred anchoring queue per RC-007 §9.2 step 4.
+/// Deferred anchoring queue.
 /// If the proof-time provider is unreachable, the anchor request is queued locally.
 /// When the provider comes back, the queue is drained.
 ///

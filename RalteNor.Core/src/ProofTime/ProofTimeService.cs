@@ -3,7 +3,7 @@ using RalteNor.Core.Logging;
 namespace RalteNor.Core.ProofTime;
 
 /// <summary>
-/// Orchestrates proof-time anchoring per RC-007 §9.2.
+/// Orchestrates proof-time anchoring.
 ///
 /// 1. Build deterministic anchor hash from TransferProofV1
 /// 2. Try to anchor via provider with retry

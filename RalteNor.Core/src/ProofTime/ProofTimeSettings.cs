@@ -1,7 +1,7 @@
 namespace RalteNor.Core.ProofTime;
 
 /// <summary>
-/// Proof-Time provider configuration per RC-007.
+/// Proof-Time provider configuration.
 /// </summary>
 public sealed class ProofTimeSettings
 {

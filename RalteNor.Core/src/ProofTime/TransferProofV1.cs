@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RalteNor.Core.ProofTime;
 
 /// <summary>
-/// Canonical proof object per RC-007 §3.
+/// Canonical proof object.
 /// This is serialized canonically (RFC 8785), hashed, then anchored via proof-time.
 /// </summary>
 public sealed class TransferProofV1
@@ -28,7 +28,7 @@ public sealed class TransferProofV1
     [JsonPropertyName("totalBytes")] public long TotalBytes { get; init; }
 }
 
-/// <summary>Proof-time request per RC-007 §8.1.</summary>
+/// <summary>Proof-time request.</summary>
 public sealed class ProofTimeRequest
 {
     /// <summary>SHA-256 of canonical(TransferProofV1), encoded as Base64.</summary>
@@ -38,7 +38,7 @@ public sealed class ProofTimeRequest
     public string? ClientNonce { get; init; }
 }
 
-/// <summary>Proof-time response per RC-007 §8.2.</summary>
+/// <summary>Proof-time response.</summary>
 public sealed class ProofTimeResponse
 {
     /// <summary>

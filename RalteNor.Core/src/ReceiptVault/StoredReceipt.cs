@@ -83,9 +83,7 @@ public sealed class StoredReceipt
         // the JSON keep their initializer defaults, such as "none" for ProofTimeStatus.
         try
         {
-            // Role is an enum with no string converter shown, so it is written and read as its
-            // numeric value; reordering TransferRole members changes how stored receipts read
-            // back.
+            // Role is written and read by name, through TransferRole's string enum converter.
             return JsonSerializer.Deserialize<StoredReceipt>(json);
         }
         catch

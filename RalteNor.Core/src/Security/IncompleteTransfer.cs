@@ -54,7 +54,7 @@ public sealed class FailSafeGuard
     public void MarkTransferInactive() => _transferActive = false;
 
     /// <summary>
-    /// Checks whether a config change is allowed. Returns ARX3008 error if blocked.
+    /// Checks whether a config change is allowed. Returns the ARX-7002 error if blocked.
     /// </summary>
     public ArxError? CheckConfigChangeAllowed(string settingName)
     {

@@ -5,7 +5,7 @@ namespace RalteNor.Core.Security;
 
 /// <summary>
 /// Result of SPKI certificate pinning validation.
-/// Returned when <see cref="SpkiCertificatePinningService.ValidatePin"/>
+/// Returned when <see cref="ServerPinValidator.Validate"/>
 /// detects a mismatch between actual and expected SPKI hash.
 /// </summary>
 public sealed class PinValidationResult

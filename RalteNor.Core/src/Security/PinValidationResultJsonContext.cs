@@ -5,7 +5,7 @@ namespace RalteNor.Core.Security;
 /// <summary>
 /// Provides a <see cref="JsonSerializerContext"/> that can be used to serialize or deserialize metadata-based <see cref="System.Text.Json.JsonSerializer"/> invocations.
 /// </summary>
-[JsonSerializable(typeof(global::RalteNor.Core.Security.PinValidationResult))]
+[JsonSerializable(typeof(PinValidationResult))]
 internal partial class PinValidationResultJsonContext : JsonSerializerContext
 {
 }

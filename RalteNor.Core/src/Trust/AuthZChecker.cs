@@ -21,7 +21,7 @@ public sealed class AuthZChecker
     /// <summary>
     /// Sjekk en motpart basert på deres fingeravtrykk (avledet fra public key).
     /// </summary>
-    /// <param name="peerPublicKey">Motpartens offentlige Ed25519 nøkkel.</param>
+    /// <param name="peerPublicKey">Motpartens offentlige ECDSA-nøkkel.</param>
     /// <returns>AuthZResult med beslutning.</returns>
     public AuthZResult Check(byte[] peerPublicKey)
     {

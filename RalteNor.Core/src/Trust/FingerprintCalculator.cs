@@ -4,7 +4,7 @@ using System.Text;
 namespace RalteNor.Core.Trust;
 
 /// <summary>
-/// Kalkulerer fingeravtrykk fra Ed25519 offentlig nøkkel.
+/// Kalkulerer fingeravtrykk fra ECDSA offentlig nøkkel.
 /// Formatert visning: ABCDE-FGHIJ-KLMNO (3 grupper av 5 tegn, totalt 15 tegn).
 /// Beregnes offline, uten server eller konto.
 /// </summary>
@@ -22,7 +22,7 @@ public static class FingerprintCalculator
     /// <summary>
     /// Beregn fingeravtrykk fra rå byte-data.
     /// </summary>
-    /// <param name="publicKeyBytes">Rå bytes fra Ed25519 offentlig nøkkel.</param>
+    /// <param name="publicKeyBytes">Rå bytes fra ECDSA offentlig nøkkel.</param>
     /// <returns>Base32-kodet SHA-256-fingeravtrykk uten separatorer.</returns>
     public static string Compute(ReadOnlySpan<byte> publicKeyBytes)
     {
@@ -32,8 +32,7 @@ public static class FingerprintCalculator
         // A 32-byte SHA-256 hash encodes to 52 Base32 characters: 256 bits split into 51 full
         // 5-bit groups plus one padded group.
         var hash = SHA256.HashData(publicKeyBytes);
-        var base32 = Base32Encode(hash);
-        return base32;
+        return Base32Encode(hash);
     }
 
     /// <summary>
@@ -44,12 +43,11 @@ public static class FingerprintCalculator
         if (string.IsNullOrEmpty(fullFingerprint))
             return string.Empty;
 
-        var maxLength = FingerprintLength;
         // Input shorter than 15 characters is padded with '=' so that Substring never runs past
         // the end.
-        var truncated = fullFingerprint.Length >= maxLength
-            ? fullFingerprint[..maxLength]
-            : fullFingerprint.PadRight(maxLength, '=');
+        var truncated = fullFingerprint.Length >= FingerprintLength
+            ? fullFingerprint[..FingerprintLength]
+            : fullFingerprint.PadRight(FingerprintLength, '=');
 
         var groups = new string[GroupCount];
         for (int i = 0; i < GroupCount; i++)
