@@ -1,14 +1,12 @@
 using RalteNor.Client.Services;
 using RalteNor.Client.Views;
 using RalteNor.Core.Logging;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using System.IO;
 using WinRT;
-using WinRT.Interop;
 using Windows.Graphics;
 
 namespace RalteNor.Client
@@ -96,11 +94,6 @@ namespace RalteNor.Client
             try
             {
                 window.AppWindow.Resize(new SizeInt32(960, 720));
-
-                var hwnd = WindowNative.GetWindowHandle(window);
-                var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
-                var appWindow = AppWindow.GetFromWindowId(windowId);
-                var presenter = appWindow.Presenter as OverlappedPresenter;
             }
             catch
             {

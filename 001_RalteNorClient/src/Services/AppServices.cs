@@ -150,11 +150,11 @@ public static class AppServices
         set => LocalSettingsHelper.SaveSetting("Security.PinFailureMode", value);
     }
 
-/// <summary>
-/// Null until the first CreateOrchestrator call with the real server; the dev transport never sets
-/// them.
-/// </summary>
-public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
+    /// <summary>
+    /// Null until the first CreateOrchestrator call with the real server; the dev transport never
+    /// sets them.
+    /// </summary>
+    public static RealRendezvousClient RealRendezvous { get; private set; } = null!;
     public static ArxRelayApiClient RelayApi { get; private set; } = null!;
     public static RealRelayClient RealRelay { get; private set; } = null!;
 

@@ -60,10 +60,8 @@ public sealed partial class ReceiptsPage : Page
         var verified = entries.Count(e => e.ReceiptVerified);
 
         TotalCountText.Text = $"{total} kvitteringer";
-        // This block shows the sent and received counts.
-        VerifiedCountText.Text = $"{sent} sendt · {received} mottatt";
-        // This block shows the verified count.
-        DeferredCountText.Text = $"{verified} verifiserte";
+        RoleCountText.Text = $"{sent} sendt · {received} mottatt";
+        VerifiedCountText.Text = $"{verified} verifiserte";
 
         // The empty state and the list are always shown one at a time.
         EmptyState.Visibility = total == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -172,8 +170,7 @@ public sealed partial class ReceiptsPage : Page
         if (receipt == null) return;
 
         var summary = Core.Trust.QrProofSummary.FromReceipt(receipt);
-        const bool verify = true;
-        var text = summary.ToCopySummary(verify);
+        var text = summary.ToCopySummary(detailed: true);
 
         var package = new DataPackage();
         package.SetText(text);
@@ -200,7 +197,7 @@ public sealed partial class ReceiptsPage : Page
         picker.FileTypeChoices.Add("JSON", new System.Collections.Generic.List<string> { ".json" });
         // Take at most the first 8 characters of the id so shorter ids don't throw on the range.
         // For example, "abc" gives "bevis-abc" and "0123456789" gives "bevis-01234567".
-        picker.SuggestedFileName = "bevis-" + _selectedTransferId![..Math.Min(8, _selectedTransferId!.Length)];
+        picker.SuggestedFileName = "bevis-" + _selectedTransferId[..Math.Min(8, _selectedTransferId.Length)];
 
         var window = (Microsoft.UI.Xaml.Application.Current as App)?.MainWindow;
         if (window != null)

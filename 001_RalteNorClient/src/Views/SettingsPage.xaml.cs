@@ -957,8 +957,7 @@ public sealed partial class SettingsPage : Page
                 // Open the file using the OS shell
                 var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(mdPath);
                 // The launch result is not used. A document that fails to open is not reported.
-                var launched = await Windows.System.Launcher.LaunchFileAsync(file);
-                _ = launched;
+                await Windows.System.Launcher.LaunchFileAsync(file);
             }
             else
             {

@@ -450,8 +450,7 @@ public sealed partial class HomePage : Page
                         {
                             tempStream.Position = 0;
                             await Core.Transfer.FolderPacker.UnpackAsync(tempStream, folder.Path);
-                            var fileCount = $"{entries.Count} filer";
-                            UpdateStatus($"Mottatt og lagret {fileCount} ✓", "#00CC00");
+                            UpdateStatus($"Mottatt og lagret {entries.Count} filer ✓", "#00CC00");
                             ProgressTitle.Text = "Fullført";
                             TransferProgressBar.Value = 100;
                         }
@@ -946,7 +945,7 @@ public sealed partial class HomePage : Page
     /// a long time. A missing directory or any error returns null, meaning no policy violation, and
     /// the orchestrator is left to enforce its own limits.
     /// </summary>
-    private Task<Core.Policies.ArxError?> CheckPolicyBeforeSendAsync(String folderPath)
+    private Task<Core.Policies.ArxError?> CheckPolicyBeforeSendAsync(string folderPath)
     {
         return Task.Run<Core.Policies.ArxError?>(() =>
         {
@@ -1319,7 +1318,7 @@ public sealed partial class HomePage : Page
             {
                 transferActive = AppServices.FailSafe.IsTransferActive,
             },
-            lastError = string.IsNullOrEmpty(_lastErrorJson) ? (string?)null : _lastErrorJson,
+            lastError = string.IsNullOrEmpty(_lastErrorJson) ? null : _lastErrorJson,
             logEventCount = logEvents.Count,
             recentLogEvents = logEvents.Reverse().Take(50).Select(ev => new
             {
